@@ -1,0 +1,8 @@
+namespace Octopus.Tools.OctopusConfiguration.MigrateWizard
+{
+    public enum MigrationSource
+    {
+        Octopus16,
+        DeploymentManager
+    }
+}

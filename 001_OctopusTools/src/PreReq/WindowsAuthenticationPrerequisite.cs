@@ -1,0 +1,19 @@
+/*
+ * Reuses the Windows-feature check with one required feature, IIS-CertProvider, under a Windows
+ * Authentication status message.
+ */
+namespace Octopus.Tools.PreReq
+{
+    public class WindowsAuthenticationPrerequisite : WindowsFeaturesPrerequisite
+    {
+        public WindowsAuthenticationPrerequisite()
+            : base(new[] { "IIS-CertProvider" })
+        {
+        }
+
+        public override string StatusMessage
+        {
+            get { return "Checking that the Windows Authentication feature is enabled..."; }
+        }
+    }
+}

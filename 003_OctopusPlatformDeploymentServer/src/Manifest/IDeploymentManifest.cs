@@ -1,0 +1,29 @@
+using System.Threading.Tasks;
+using Octopus.Platform.Documents.Model.Environments;
+using Octopus.Platform.Documents.Model.Packages;
+using Octopus.Platform.Documents.Model.Projects;
+using Octopus.Platform.Documents.Model.Variables;
+using Octopus.Platform.Variables;
+using Action = Octopus.Platform.Documents.Model.Projects.DeploymentAction;
+
+namespace Octopus.Platform.Deployment.Server.Manifest
+{
+    public interface IDeploymentManifest
+    {
+        Octopus.Platform.Documents.Model.Projects.Deployment Deployment { get; }
+        DeploymentProcess Process { get; }
+
+        VariableSet ManifestVariableSet { get; }
+        VariableDictionary GetVariableDefinitions(Action action = null, Machine machine = null);
+
+        void UpdateWithOutputVariables(Action action, VariableDictionary variables, Machine machine = null);
+        void UpdateWithGlobalVariables(VariableCollection variables);
+
+        void UpdateWithStatusVariable(string name, string value);
+    }
+
+    public interface IDeploymentManifestLoader
+    {
+        Task<IDeploymentManifest> LoadAsync(string deploymentId);
+    }
+}

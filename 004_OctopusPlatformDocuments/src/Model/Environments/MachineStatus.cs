@@ -1,0 +1,8 @@
+namespace Octopus.Platform.Documents.Model.Environments
+{
+    public enum MachineStatus
+    {
+        Online,
+        Offline
+    }
+}

@@ -1,0 +1,7 @@
+namespace Octopus.Platform.Documents.Model
+{
+    public interface ICouldBeReadOnly
+    {
+        bool IsReadOnly { get; }
+    }
+}

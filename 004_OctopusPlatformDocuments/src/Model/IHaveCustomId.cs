@@ -1,0 +1,7 @@
+namespace Octopus.Platform.Documents.Model
+{
+    public interface IHaveCustomId
+    {
+        string GetInitialCustomId();
+    }
+}

@@ -1,0 +1,43 @@
+/*
+ * Sets a document's EnvironmentId and ProjectId from its related document ids by picking the
+ * single id that falls in each group.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Octopus.Platform.Documents.Model
+{
+    internal static class RelatedDocumentReferences
+    {
+        public static void Update(IReferenceRelatedDocuments rrd)
+        {
+            if (rrd == null)
+                throw new ArgumentNullException("rrd");
+
+            // With no list at all, both ids are cleared rather than left with old values.
+            if (rrd.RelatedDocumentIds == null)
+            {
+                rrd.ProjectId = null;
+                rrd.EnvironmentId = null;
+                return;
+            }
+
+            rrd.EnvironmentId = GetSingleGroupEntry(rrd.RelatedDocumentIds, "environments");
+            rrd.ProjectId = GetSingleGroupEntry(rrd.RelatedDocumentIds, "projects");
+        }
+
+        private static string GetSingleGroupEntry(IEnumerable<string> relatedDocumentIds, string group)
+        {
+            // SingleOrDefault returns null when no id is in the group and throws
+            // InvalidOperationException when two are, for example two project ids. The group
+            // comparison ignores case.
+            return relatedDocumentIds.SingleOrDefault(id =>
+            {
+                string idGroup, shortId;
+                DocumentIdParser.Split(id, out idGroup, out shortId);
+                return idGroup.Equals(group, StringComparison.InvariantCultureIgnoreCase);
+            });
+        }
+    }
+}

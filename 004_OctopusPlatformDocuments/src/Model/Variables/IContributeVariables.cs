@@ -1,0 +1,7 @@
+namespace Octopus.Platform.Documents.Model.Variables
+{
+    public interface IContributeVariables
+    {
+        void ContributeVariables(VariableCollection variables);
+    }
+}

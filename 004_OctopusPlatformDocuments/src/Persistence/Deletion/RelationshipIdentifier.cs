@@ -1,0 +1,38 @@
+namespace Octopus.Platform.Documents.Persistence.Deletion
+{
+    public enum RelationshipIdentifier
+    {
+        ApiKeyToUser,
+        ArtifactToEnvironment,
+        ArtifactToProject,
+        ArtifactToRelatedDocuments,
+        CurrentDeploymentProcessToStepTemplate,
+        DashboardConfigurationToEnvironment,
+        DashboardConfigurationToProject,
+        DeploymentToEnvironment,
+        DeploymentToProject,
+        DeploymentToVariableSet,
+        DeploymentToRelease,
+        DeploymentToTask,
+        DeploymentProcessToProject,
+        DeploymentProcessToEnvironment,
+        DeploymentProcessToManualStepResponsibleTeam,
+        InterruptionToProject,
+        InterruptionToEnvironment,
+        InterruptionToTask,
+        MachineToEnvironment,
+        ProjectToLibraryVariableSet,
+        ProjectToProjectGroup,
+        ProjectGroupToEnvironment,
+        LifecycleToRetentionPolicy,
+        LifecycleToEnvironment,
+        ProjectToLifecycle,
+        ReleaseToProject,
+        TeamToEnvironment,
+        TeamToProject,
+        TeamToMember,
+        VariableSetToOwner,
+        VariableSetToEnvironment,
+        VariableSetToMachine
+    }
+}

@@ -1,0 +1,7 @@
+namespace Octopus.Platform.Documents.Persistence
+{
+    public interface IInitializeDocumentStore
+    {
+        void Initialize(Raven.Client.IDocumentStore store);
+    }
+}

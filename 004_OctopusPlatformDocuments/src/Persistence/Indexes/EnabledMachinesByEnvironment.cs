@@ -1,0 +1,19 @@
+#pragma warning disable 1591
+#pragma warning disable 1573
+#pragma warning disable 169 
+
+namespace Octopus.Platform.Documents.Persistence.Indexes
+{
+    public class EnabledMachinesByEnvironment : Raven.Client.Indexes.AbstractIndexCreationTask<Octopus.Platform.Documents.Model.Environments.Machine, EnabledMachinesByEnvironment.Result>
+    {
+        public class Result
+        {
+            public string EnvironmentId { get; set; }
+            public string MachineId { get; set; }
+            public string MachineName { get; set; }
+        }
+    }
+}
+#pragma warning restore 1591
+#pragma warning restore 1573
+#pragma warning restore 169 

@@ -1,0 +1,17 @@
+using Octopus.Platform.Documents.Model.Environments;
+using Raven.Client.Indexes;
+
+namespace Octopus.Platform.Documents.Persistence.Indexes
+{
+    public class MachinesByEnvironment : AbstractIndexCreationTask<Machine, MachinesByEnvironment.Result>
+    {
+        public class Result
+        {
+            public string EnvironmentId { get; set; }
+            public string MachineId { get; set; }
+            public string MachineName { get; set; }
+            public string Squid { get; set; }
+            public string[] Roles { get; set; }
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using Octopus.Platform.Documents.Model.Users;
+using Raven.Client.Indexes;
+
+namespace Octopus.Platform.Documents.Persistence.Indexes
+{
+    public class TeamsIndex : AbstractIndexCreationTask<Team>
+    {
+        public class Result
+        {
+            public string Id { get; set; }
+            public string Name { get; set; }
+        }
+    }
+}

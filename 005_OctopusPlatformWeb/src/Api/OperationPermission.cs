@@ -1,0 +1,10 @@
+namespace Octopus.Platform.Web.Api
+{
+    public class OperationPermission
+    {
+    }
+
+    public class RequireAdministratorPermission : OperationPermission
+    {
+    }
+}

@@ -1,0 +1,37 @@
+namespace Pipefish.Transport.SecureTcp
+{
+    public struct AuthorizationResult
+    {        
+        private readonly bool isAuthorized;
+        private readonly string reasonForFailure;
+
+        private AuthorizationResult(bool isAuthorized)
+        {
+            this.isAuthorized = isAuthorized;
+            reasonForFailure = null;
+        }
+
+        private AuthorizationResult(string reasonForFailure)
+        {
+            isAuthorized = false;
+            this.reasonForFailure = reasonForFailure;
+        }
+
+        public static AuthorizationResult Failed(string reason = null)
+        {
+            return new AuthorizationResult(reason);
+        }
+
+        public static readonly AuthorizationResult Authorized = new AuthorizationResult(true);
+
+        public bool IsAuthorized
+        {
+            get { return isAuthorized; }
+        }
+
+        public string ReasonForFailure
+        {
+            get { return reasonForFailure; }
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Pipefish.Transport.SecureTcp
+{
+	public enum Method { Get, Put, Post, Delete }
+}

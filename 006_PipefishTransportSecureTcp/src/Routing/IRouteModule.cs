@@ -1,0 +1,7 @@
+namespace Pipefish.Transport.SecureTcp.Routing
+{
+	public interface IRouteModule
+	{
+		void AddRoutes(Router router);
+	}
+}
