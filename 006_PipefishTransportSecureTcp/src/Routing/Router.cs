@@ -7,6 +7,12 @@ namespace Pipefish.Transport.SecureTcp.Routing
 	using System.Collections.Generic;
 	using System.Linq;
 
+	public delegate void RouteHandler(IncomingRequest request, IDictionary<string, string> parameters, OutgoingResponse response);
+
+	public delegate Intervention ErrorHandler(IncomingRequest request, Exception exception, OutgoingResponse response);
+
+	public enum Intervention { NotHandled, Handled }
+
 	public class Router
 	{
 		private readonly List<RouteEntry> entries = new List<RouteEntry>();

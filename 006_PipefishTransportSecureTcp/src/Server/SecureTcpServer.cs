@@ -81,7 +81,8 @@ namespace Pipefish.Transport.SecureTcp.Server
 
 			// Make sure the TcpListener socket is not inherited when the system decides to execute
 			// a process with this process' file handles.
-			SetHandleInformation(this.listener.Server.Handle, HANDLE_FLAGS.INHERIT, 0);
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+				SetHandleInformation(this.listener.Server.Handle, HANDLE_FLAGS.INHERIT, 0);
 
 			// Start the accept process
 			Accept();

@@ -3,6 +3,7 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Server
 	using Contracts.V1;
 	using Pipefish.Core;
 	using Pipefish.Diagnostics;
+	using Pipefish.Util;
 	using Pipefish.Transport.SecureTcp.Routing;
 	using Pipefish.Transport.SecureTcp.Server;
 	using System;

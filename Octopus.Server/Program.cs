@@ -1,0 +1,122 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Mono.Unix;
+using Mono.Unix.Native;
+using Octopus.Shared.Configuration;
+using Octopus.Shared.Security;
+using Pipefish.Streaming;
+using Pipefish.Transport;
+using Pipefish.Transport.SecureTcp;
+using Pipefish.Transport.SecureTcp.MessageExchange.Server;
+using Pipefish.Transport.SecureTcp.Routing;
+using Pipefish.Transport.SecureTcp.Server;
+using Pipefish.Transport.SecureTcp.Streaming.Server;
+
+namespace Octopus.Server
+{
+    /// <summary>
+    /// The server's start: Octopus.Server.exe --instance="NAME" reads the instance's settings and
+    /// serves Secure TCP on the communications port until it is stopped (Ctrl+C, SIGINT or SIGTERM).
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var instanceName = args.Where(a => a.StartsWith("--instance=")).Select(a => a.Substring("--instance=".Length).Trim('"')).FirstOrDefault();
+            if (string.IsNullOrEmpty(instanceName))
+            {
+                Console.Error.WriteLine("Usage: Octopus.Server.exe --instance=\"NAME\"");
+                return 1;
+            }
+
+            var instance = new ApplicationInstanceStore().GetInstance(ApplicationName.OctopusServer, instanceName);
+            if (instance == null)
+            {
+                Console.Error.WriteLine("The instance " + instanceName + " has not been installed on this machine.");
+                return 1;
+            }
+
+            var waitForStop = PrepareToStop();
+            using (new ServerHost(instance).Start())
+            {
+                Console.WriteLine("The server is running. Press Ctrl+C to stop.");
+                waitForStop();
+            }
+            Console.WriteLine("The server has stopped.");
+            // Mono's shutdown can wait on thread-pool threads that the stopped listener left behind.
+            Environment.Exit(0);
+            return 0;
+        }
+
+        static Action PrepareToStop()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                var stopped = new ManualResetEvent(false);
+                Console.CancelKeyPress += (sender, e) =>
+                {
+                    e.Cancel = true;
+                    stopped.Set();
+                };
+                return () => stopped.WaitOne();
+            }
+
+            // Under Mono a service is stopped with SIGTERM, and SIGINT may be ignored in the background.
+            var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
+            return () => UnixSignal.WaitAny(signals);
+        }
+    }
+
+    /// <summary>
+    /// Creates the parts of one instance's server from its settings and sets them going.
+    /// </summary>
+    public class ServerHost : IDisposable
+    {
+        readonly ApplicationInstanceRecord instance;
+        SecureTcpServerDistributor distributor;
+        SecureTcpServer communicationsServer;
+
+        public ServerHost(ApplicationInstanceRecord instance)
+        {
+            this.instance = instance;
+        }
+
+        public InMemoryMessageStore MessageStore { get; private set; }
+
+        public string CertificateThumbprint { get; private set; }
+
+        public ServerHost Start()
+        {
+            var settings = new XmlFileKeyValueStore(instance.ConfigurationFilePath);
+            var home = new HomeConfiguration(instance.ApplicationName, settings);
+            var communications = new CommunicationsConfiguration(settings, home);
+
+            var certificate = new CertificateGenerator().GenerateNew("CN=Octopus Portal");
+            CertificateThumbprint = certificate.Thumbprint;
+
+            MessageStore = new InMemoryMessageStore();
+            distributor = new SecureTcpServerDistributor(MessageStore);
+            var router = new Router();
+            new MessageExchangeModule(distributor).AddRoutes(router);
+            new StreamingModule(new FileSystemStreamStore(Path.Combine(home.HomeDirectory, "Streams"))).AddRoutes(router);
+
+            communicationsServer = new SecureTcpServer(
+                new IPEndPoint(IPAddress.Any, communications.ServicesPort),
+                certificate,
+                (clientEndPoint, clientCertificate) => AuthorizationResult.Authorized,
+                router.BuildClientHandler());
+            communicationsServer.Start();
+            Console.WriteLine("Listening for Secure TCP clients on port " + communications.ServicesPort + " with certificate " + CertificateThumbprint);
+            return this;
+        }
+
+        public void Dispose()
+        {
+            if (communicationsServer != null) communicationsServer.Dispose();
+            if (distributor != null) distributor.Dispose();
+        }
+    }
+}
