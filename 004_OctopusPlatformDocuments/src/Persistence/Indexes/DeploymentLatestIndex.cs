@@ -5,7 +5,7 @@ using Raven.Client.Indexes;
 
 namespace Octopus.Platform.Documents.Persistence.Indexes
 {
-    public class DeploymentLatestIndex : AbstractIndexCreationTask<Deployment, DeploymentLatestIndex.ReduceResult>
+    public class DeploymentLatestIndex : AbstractIndexCreationTask<Model.Projects.Deployment, DeploymentLatestIndex.ReduceResult>
     {
         public class ReduceResult
         {

@@ -20,7 +20,7 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
                                                        DeployedTo = new string[0],
                                                        Deployments = new string[0],
                                                    });
-            AddMap<Deployment>(deployments => from deployment in deployments
+            AddMap<Model.Projects.Deployment>(deployments => from deployment in deployments
                                               select new ReleaseWithDeploymentSummary
                                                          {
                                                              ReleaseId = deployment.ReleaseId,

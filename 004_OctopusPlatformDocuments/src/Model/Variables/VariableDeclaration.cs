@@ -4,7 +4,7 @@ using Raven.Imports.Newtonsoft.Json;
 
 namespace Octopus.Platform.Documents.Model.Variables
 {
-    public class Variable 
+    public class VariableDeclaration
     {
         string name;
         string cleartextValue;
@@ -12,17 +12,17 @@ namespace Octopus.Platform.Documents.Model.Variables
         ScopeSpecification scope;
 
         [JsonConstructor]
-        public Variable()
+        public VariableDeclaration()
             : this(null)
         {
         }
 
-        private Variable(ScopeSpecification scope)
+        private VariableDeclaration(ScopeSpecification scope)
         {
             Scope = scope == null ? new ScopeSpecification() : scope.Clone();
         }
 
-        public Variable(string name, PropertyValue value, ScopeSpecification scope = null)
+        public VariableDeclaration(string name, PropertyValue value, ScopeSpecification scope = null)
             : this(scope)
         {
             Name = name;
@@ -33,7 +33,7 @@ namespace Octopus.Platform.Documents.Model.Variables
             Id = Guid.NewGuid().ToString();
         }
 
-        public Variable(string name, string value, ScopeSpecification scope = null)
+        public VariableDeclaration(string name, string value, ScopeSpecification scope = null)
             : this(scope)
         {
             Name = name;
@@ -41,7 +41,7 @@ namespace Octopus.Platform.Documents.Model.Variables
             Id = Guid.NewGuid().ToString();
         }
 
-        public Variable(string name, EncryptedBytes encryptedValue, ScopeSpecification scope = null)
+        public VariableDeclaration(string name, EncryptedBytes encryptedValue, ScopeSpecification scope = null)
             : this(scope)
         {
             Name = name;
@@ -102,9 +102,9 @@ namespace Octopus.Platform.Documents.Model.Variables
             set { scope = value ?? new ScopeSpecification(); }
         }
 
-        public Variable Duplicate()
+        public VariableDeclaration Duplicate()
         {
-            return new Variable
+            return new VariableDeclaration
             {
                 Id = Id,
                 Name = Name,

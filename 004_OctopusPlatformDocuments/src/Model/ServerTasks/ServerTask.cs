@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using Octopus.Platform.Model;
+
+namespace Octopus.Platform.Documents.Model.ServerTasks
+{
+    /// <summary>
+    /// A unit of background work: queued, run by the server, then completed in some state.
+    /// </summary>
+    public class ServerTask : IDocument
+    {
+        public ServerTask()
+        {
+            QueueTime = DateTimeOffset.UtcNow;
+            LastUpdatedTime = QueueTime;
+            State = TaskState.Queued;
+            Arguments = new Dictionary<string, object>();
+        }
+
+        public string Id { get; protected set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public DateTimeOffset QueueTime { get; set; }
+        public DateTimeOffset? StartTime { get; set; }
+        public DateTimeOffset? CompletedTime { get; set; }
+        public DateTimeOffset LastUpdatedTime { get; set; }
+        public string ConcurrencyTag { get; set; }
+        public TaskState State { get; set; }
+        public string ErrorMessage { get; set; }
+        public string EnvironmentId { get; set; }
+        public string ProjectId { get; set; }
+        public Dictionary<string, object> Arguments { get; private set; }
+    }
+
+    public class Interruption : IDocument, IReferenceRelatedDocuments
+    {
+        public Interruption()
+        {
+            Created = DateTimeOffset.UtcNow;
+            RelatedDocumentIds = new ReferenceCollection();
+            ResponsibleTeamIds = new ReferenceCollection();
+        }
+
+        public string Id { get; protected set; }
+        public string Title { get; set; }
+        public DateTimeOffset Created { get; set; }
+        public InterruptionStatus Status { get; set; }
+        public string TaskId { get; set; }
+        public ReferenceCollection RelatedDocumentIds { get; private set; }
+        public string ProjectId { get; set; }
+        public string EnvironmentId { get; set; }
+        public ReferenceCollection ResponsibleTeamIds { get; private set; }
+        public string ResponsibleUserId { get; set; }
+
+        string IDocument.Name { get { return Title; } }
+    }
+}

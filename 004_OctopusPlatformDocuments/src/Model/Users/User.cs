@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using Octopus.Platform.Model;
+using Octopus.Platform.Security.Permissions;
+
+namespace Octopus.Platform.Documents.Model.Users
+{
+    public class User : IDocument
+    {
+        public string Id { get; protected set; }
+        public string Username { get; set; }
+        public string DisplayName { get; set; }
+        public string EmailAddress { get; set; }
+        public bool IsActive { get; set; }
+        public Guid IdentificationToken { get; set; }
+
+        string IDocument.Name { get { return Username; } }
+    }
+
+    public class Team : IDocument
+    {
+        public Team()
+        {
+            MemberUserIds = new ReferenceCollection();
+            UserRoleIds = new ReferenceCollection();
+            ProjectIds = new ReferenceCollection();
+            EnvironmentIds = new ReferenceCollection();
+        }
+
+        public string Id { get; protected set; }
+        public string Name { get; set; }
+        public ReferenceCollection MemberUserIds { get; private set; }
+        public ReferenceCollection UserRoleIds { get; private set; }
+        public ReferenceCollection ProjectIds { get; private set; }
+        public ReferenceCollection EnvironmentIds { get; private set; }
+    }
+
+    public class ApiKey : IDocument
+    {
+        public string Id { get; protected set; }
+        public string UserId { get; set; }
+        public string Purpose { get; set; }
+        public DateTimeOffset Created { get; set; }
+
+        string IDocument.Name { get { return Purpose; } }
+    }
+
+    public class UserRole : IDocument
+    {
+        public UserRole()
+        {
+            GrantedPermissions = new List<Permission>();
+        }
+
+        public string Id { get; protected set; }
+        public string Name { get; set; }
+        public List<Permission> GrantedPermissions { get; private set; }
+    }
+
+    public class Invitation : IDocument
+    {
+        public string Id { get; protected set; }
+        public string InvitationCode { get; set; }
+
+        string IDocument.Name { get { return InvitationCode; } }
+    }
+}
