@@ -1,3 +1,4 @@
+using System.Linq;
 #pragma warning disable 1591
 #pragma warning disable 1573
 #pragma warning disable 169 
@@ -16,6 +17,26 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public string StepName { get; set; }
             public string ProjectId { get; set; }
             public string Version { get; set; }
+        }
+    
+        public ActionTemplateUsageIndex()
+        {
+            Map = processes => from process in processes
+                               where !process.IsFrozen
+                               from step in process.Steps
+                               from action in step.Actions
+                               where action.Properties["Octopus.Action.Template.Id"] != null
+                               select new Result
+                               {
+                                   ActionTemplateId = action.Properties["Octopus.Action.Template.Id"].CleartextValue,
+                                   Version = action.Properties["Octopus.Action.Template.Version"].CleartextValue,
+                                   DeploymentProcessId = process.Id,
+                                   ActionId = action.Id,
+                                   ActionName = action.Name,
+                                   StepId = step.Id,
+                                   StepName = step.Name,
+                                   ProjectId = process.ProjectId
+                               };
         }
     }
 }

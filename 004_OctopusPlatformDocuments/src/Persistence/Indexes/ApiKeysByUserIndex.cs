@@ -1,3 +1,4 @@
+using System.Linq;
 #pragma warning disable 1591
 #pragma warning disable 1573
 #pragma warning disable 169 
@@ -11,6 +12,12 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public string Id { get; set; }
             public string UserId { get; set; }
             public System.DateTimeOffset Created { get; set; }
+        }
+    
+        public ApiKeysByUserIndex()
+        {
+            Map = keys => from key in keys
+                          select new Result { Id = key.Id, UserId = key.UserId, Created = key.Created };
         }
     }
 }

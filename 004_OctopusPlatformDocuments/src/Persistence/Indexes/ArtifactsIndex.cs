@@ -1,3 +1,4 @@
+using System.Linq;
 using Octopus.Platform.Documents.Model.ServerTasks;
 using Octopus.Platform.Model;
 using Raven.Client.Indexes;
@@ -14,6 +15,20 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public System.DateTimeOffset Created { get; set; }
             public string ProjectId { get; set; }
             public string EnvironmentId { get; set; }
+        }
+    
+        public ArtifactsIndex()
+        {
+            Map = artifacts => from artifact in artifacts
+                               select new Result
+                               {
+                                   Id = artifact.Id,
+                                   Filename = artifact.Filename,
+                                   RelatedDocumentIds = artifact.RelatedDocumentIds,
+                                   Created = artifact.Created,
+                                   ProjectId = artifact.ProjectId,
+                                   EnvironmentId = artifact.EnvironmentId
+                               };
         }
     }
 }

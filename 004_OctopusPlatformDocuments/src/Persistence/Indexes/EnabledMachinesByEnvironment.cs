@@ -1,3 +1,4 @@
+using System.Linq;
 #pragma warning disable 1591
 #pragma warning disable 1573
 #pragma warning disable 169 
@@ -11,6 +12,14 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public string EnvironmentId { get; set; }
             public string MachineId { get; set; }
             public string MachineName { get; set; }
+        }
+    
+        public EnabledMachinesByEnvironment()
+        {
+            Map = machines => from machine in machines
+                              where !machine.IsDisabled
+                              from environmentId in machine.EnvironmentIds
+                              select new Result { EnvironmentId = environmentId, MachineId = machine.Id, MachineName = machine.Name };
         }
     }
 }

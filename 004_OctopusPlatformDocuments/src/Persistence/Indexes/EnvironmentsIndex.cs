@@ -1,3 +1,4 @@
+using System.Linq;
 using Octopus.Platform.Documents.Model.Environments;
 using Raven.Client.Indexes;
 
@@ -11,6 +12,12 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public string Name { get; set; }
             public string Description { get; set; }
             public int SortOrder { get; set; }
+        }
+    
+        public EnvironmentsIndex()
+        {
+            Map = environments => from environment in environments
+                                  select new Result { Id = environment.Id, Name = environment.Name, Description = environment.Description, SortOrder = environment.SortOrder };
         }
     }
 }

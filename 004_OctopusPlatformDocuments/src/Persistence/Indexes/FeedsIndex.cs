@@ -1,3 +1,4 @@
+using System.Linq;
 using Octopus.Platform.Documents.Model.NuGet;
 using Raven.Client.Indexes;
 
@@ -9,6 +10,12 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
         {
             public string Id { get; set; }
             public string Name { get; set; }
+        }
+    
+        public FeedsIndex()
+        {
+            Map = feeds => from feed in feeds
+                           select new Result { Id = feed.Id, Name = feed.Name };
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Octopus.Platform.Documents.Model.ServerTasks;
 using Octopus.Platform.Model;
 using Raven.Client.Indexes;
@@ -15,6 +16,21 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public string ProjectId { get; set; }
             public string EnvironmentId { get; set; }
             public ReferenceCollection ResponsibleTeamIds { get; set; }
+        }
+    
+        public InterruptionsIndex()
+        {
+            Map = interruptions => from interruption in interruptions
+                                   select new Result
+                                   {
+                                       Id = interruption.Id,
+                                       Status = interruption.Status,
+                                       RelatedDocumentIds = interruption.RelatedDocumentIds,
+                                       Created = interruption.Created,
+                                       ProjectId = interruption.ProjectId,
+                                       EnvironmentId = interruption.EnvironmentId,
+                                       ResponsibleTeamIds = interruption.ResponsibleTeamIds
+                                   };
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Octopus.Platform.Documents.Model.Users;
 using Raven.Client.Indexes;
 
@@ -9,6 +10,12 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
         {
             public string Id { get; set; }
             public string InvitationCode { get; set; }
+        }
+    
+        public InvitationsIndex()
+        {
+            Map = invitations => from invitation in invitations
+                                 select new Result { Id = invitation.Id, InvitationCode = invitation.InvitationCode };
         }
     }
 }

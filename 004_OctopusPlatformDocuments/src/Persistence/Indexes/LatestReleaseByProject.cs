@@ -1,3 +1,4 @@
+using System.Linq;
 #pragma warning disable 1591
 #pragma warning disable 1573
 #pragma warning disable 169 
@@ -13,6 +14,31 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public string ReleaseId { get; set; }
             public System.DateTimeOffset Assembled { get; set; }
             public bool AutoCreateRelease { get; set; }
+        }
+    
+        public LatestReleaseByProject()
+        {
+            Map = releases => from release in releases
+                              let project = LoadDocument<Octopus.Platform.Documents.Model.Projects.Project>(release.ProjectId)
+                              select new Result
+                              {
+                                  ProjectId = release.ProjectId,
+                                  DeploymentProcessId = project.DeploymentProcessId,
+                                  ReleaseId = release.Id,
+                                  Assembled = release.Assembled,
+                                  AutoCreateRelease = project.AutoCreateRelease
+                              };
+            Reduce = results => from result in results
+                                group result by result.ProjectId into g
+                                let latest = g.OrderByDescending(r => r.Assembled).First()
+                                select new Result
+                                {
+                                    ProjectId = g.Key,
+                                    DeploymentProcessId = latest.DeploymentProcessId,
+                                    ReleaseId = latest.ReleaseId,
+                                    Assembled = latest.Assembled,
+                                    AutoCreateRelease = latest.AutoCreateRelease
+                                };
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Octopus.Platform.Documents.Model.Environments;
 using Raven.Client.Indexes;
 
@@ -12,6 +13,13 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public string MachineName { get; set; }
             public string Squid { get; set; }
             public string[] Roles { get; set; }
+        }
+    
+        public MachinesByEnvironment()
+        {
+            Map = machines => from machine in machines
+                              from environmentId in machine.EnvironmentIds
+                              select new Result { EnvironmentId = environmentId, MachineId = machine.Id, MachineName = machine.Name, Squid = machine.Squid, Roles = machine.Roles.ToArray() };
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Octopus.Platform.Documents.Model.Environments;
 using Octopus.Platform.Model;
 using Raven.Client.Indexes;
@@ -15,6 +16,21 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public string Thumbprint { get; set; }
             public CommunicationStyle CommunicationStyle { get; set; }
             public ReferenceCollection EnvironmentIds { get; set; }
+        }
+    
+        public MachinesIndex()
+        {
+            Map = machines => from machine in machines
+                              select new Result
+                              {
+                                  Id = machine.Id,
+                                  IsDisabled = machine.IsDisabled,
+                                  Name = machine.Name,
+                                  Squid = machine.Squid,
+                                  Thumbprint = machine.Thumbprint,
+                                  CommunicationStyle = machine.CommunicationStyle,
+                                  EnvironmentIds = machine.EnvironmentIds
+                              };
         }
     }
 }

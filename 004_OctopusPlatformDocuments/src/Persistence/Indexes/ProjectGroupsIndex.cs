@@ -1,3 +1,4 @@
+using System.Linq;
 using Octopus.Platform.Documents.Model.Projects;
 using Raven.Client.Indexes;
 
@@ -9,6 +10,12 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
         {
             public string Id { get; set; }
             public string Name { get; set; }
+        }
+    
+        public ProjectGroupsIndex()
+        {
+            Map = groups => from projectGroup in groups
+                            select new Result { Id = projectGroup.Id, Name = projectGroup.Name };
         }
     }
 }

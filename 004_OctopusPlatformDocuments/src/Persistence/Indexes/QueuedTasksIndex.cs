@@ -1,4 +1,6 @@
+using System.Linq;
 using Octopus.Platform.Documents.Model.ServerTasks;
+using Octopus.Platform.Model;
 using Raven.Abstractions.Indexing;
 using Raven.Client.Indexes;
 
@@ -11,6 +13,13 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public string Id { get; set; }
             public string ConcurrencyTag { get; set; }
             public System.DateTimeOffset QueueTime { get; set; }
+        }
+    
+        public QueuedTasksIndex()
+        {
+            Map = tasks => from task in tasks
+                           where task.State == TaskState.Queued
+                           select new Result { Id = task.Id, ConcurrencyTag = task.ConcurrencyTag, QueueTime = task.QueueTime };
         }
     }
 }

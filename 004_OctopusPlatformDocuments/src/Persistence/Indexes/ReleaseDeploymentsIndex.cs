@@ -17,8 +17,8 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
                                                        Assembled = release.Assembled,
                                                        Version = release.Version,
                                                        HasDeployments = false,
-                                                       DeployedTo = new string[0],
-                                                       Deployments = new string[0],
+                                                       DeployedTo = new string[] { },
+                                                       Deployments = new string[] { },
                                                    });
             AddMap<Model.Projects.Deployment>(deployments => from deployment in deployments
                                               select new ReleaseWithDeploymentSummary

@@ -1,3 +1,4 @@
+using System.Linq;
 using System;
 using Octopus.Platform.Documents.Model.ServerTasks;
 using Octopus.Platform.Model;
@@ -18,6 +19,23 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public TaskState State { get; set; }
             public string EnvironmentId { get; set; }
             public string ProjectId { get; set; }
+        }
+    
+        public TasksIndex()
+        {
+            Map = tasks => from task in tasks
+                           select new Result
+                           {
+                               Id = task.Id,
+                               Name = task.Name,
+                               Description = task.Description,
+                               QueueTime = task.QueueTime,
+                               CompletedTime = task.CompletedTime,
+                               ConcurrencyTag = task.ConcurrencyTag,
+                               State = task.State,
+                               EnvironmentId = task.EnvironmentId,
+                               ProjectId = task.ProjectId
+                           };
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Octopus.Platform.Documents.Model.Users;
 using Raven.Client.Indexes;
 
@@ -9,6 +10,12 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
         {
             public string Id { get; set; }
             public string Name { get; set; }
+        }
+    
+        public TeamsIndex()
+        {
+            Map = teams => from team in teams
+                           select new Result { Id = team.Id, Name = team.Name };
         }
     }
 }

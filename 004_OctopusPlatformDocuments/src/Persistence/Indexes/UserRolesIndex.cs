@@ -1,3 +1,4 @@
+using System.Linq;
 using Octopus.Platform.Documents.Model.Users;
 using Raven.Client.Indexes;
 
@@ -9,6 +10,12 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
         {
             public string Id { get; set; }
             public string Name { get; set; }
+        }
+    
+        public UserRolesIndex()
+        {
+            Map = roles => from role in roles
+                           select new Result { Id = role.Id, Name = role.Name };
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using System;
 using Octopus.Platform.Documents.Model.Users;
 using Raven.Client.Indexes;
@@ -12,6 +13,12 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public string Username { get; set; }
             public Guid IdentificationToken { get; set; }
             public bool IsActive { get; set; }
+        }
+    
+        public UsersByLoginIndex()
+        {
+            Map = users => from user in users
+                           select new Result { Id = user.Id, Username = user.Username, IdentificationToken = user.IdentificationToken, IsActive = user.IsActive };
         }
     }
 }
