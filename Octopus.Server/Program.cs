@@ -5,7 +5,11 @@ using System.Net;
 using System.Threading;
 using Mono.Unix;
 using Mono.Unix.Native;
+using System.Security.Cryptography.X509Certificates;
+using Octopus.Platform.Documents.Model.Certificates;
+using Octopus.Platform.Security.MasterKey;
 using Octopus.Shared.Configuration;
+using Raven.Client;
 using Octopus.Shared.Security;
 using Pipefish.Streaming;
 using Pipefish.Transport;
@@ -88,13 +92,20 @@ namespace Octopus.Server
 
         public string CertificateThumbprint { get; private set; }
 
+        public IDocumentStore DocumentStore { get; private set; }
+
         public ServerHost Start()
         {
             var settings = new XmlFileKeyValueStore(instance.ConfigurationFilePath);
             var home = new HomeConfiguration(instance.ApplicationName, settings);
             var communications = new CommunicationsConfiguration(settings, home);
 
-            var certificate = new CertificateGenerator().GenerateNew("CN=Octopus Portal");
+            var storage = new OctopusServerStorageConfiguration(settings, home);
+            var encryption = new MasterKeyEncryption(storage.MasterKey);
+            DocumentStore = DocumentStoreFactory.Open(home, storage);
+            settings.Save();
+
+            var certificate = LoadOrCreateCertificate(encryption);
             CertificateThumbprint = certificate.Thumbprint;
 
             MessageStore = new InMemoryMessageStore();
@@ -113,10 +124,30 @@ namespace Octopus.Server
             return this;
         }
 
+        /// <summary>
+        /// The Secure TCP certificate, kept encrypted in the store: made on the first start, reused after.
+        /// </summary>
+        X509Certificate2 LoadOrCreateCertificate(IMasterKeyEncryption encryption)
+        {
+            using (var session = DocumentStore.OpenSession())
+            {
+                var stored = session.Load<Certificate>(Certificate.SingletonId);
+                if (stored != null) return stored.AsX509Certificate(encryption);
+
+                var certificate = new CertificateGenerator().GenerateNew("CN=Octopus Portal");
+                stored = new Certificate();
+                stored.SetX509Certificate(certificate, encryption);
+                session.Store(stored, Certificate.SingletonId);
+                session.SaveChanges();
+                return certificate;
+            }
+        }
+
         public void Dispose()
         {
             if (communicationsServer != null) communicationsServer.Dispose();
             if (distributor != null) distributor.Dispose();
+            if (DocumentStore != null) DocumentStore.Dispose();
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using Octopus.Platform.Documents.Persistence.Indexes;
 using Raven.Client;
 using Raven.Client.Embedded;
 
@@ -8,15 +7,11 @@ namespace Octopus.Platform.Documents.Tests
     public static class Stores
     {
         /// <summary>
-        /// An in-memory store with the server's id convention ("projects-1") and every index.
+        /// An in-memory store set up as the server sets up its own.
         /// </summary>
         public static EmbeddableDocumentStore NewInMemory()
         {
-            var store = new EmbeddableDocumentStore { RunInMemory = true };
-            store.Conventions.IdentityPartsSeparator = "-";
-            store.Initialize();
-            new IndexInitializer().Initialize(store);
-            return store;
+            return Octopus.Server.DocumentStoreFactory.Initialize(new EmbeddableDocumentStore { RunInMemory = true });
         }
 
         public static void Save(this IDocumentStore store, params object[] documents)

@@ -93,3 +93,39 @@ namespace Octopus.Server.Tests
         }
     }
 }
+
+namespace Octopus.Server.Tests
+{
+    using Octopus.Platform.Documents.Model.Users;
+    using Octopus.Platform.Documents.Persistence.Indexes;
+
+    public class ServerRestartTests
+    {
+        [Fact]
+        public void AServerStartedTwiceKeepsItsDocumentsItsCertificateAndItsIndexes()
+        {
+            using (var instance = new TestInstance())
+            {
+                string thumbprint;
+                using (var first = new ServerHost(instance.Record).Start())
+                {
+                    thumbprint = first.CertificateThumbprint;
+                    using (var session = first.DocumentStore.OpenSession())
+                    {
+                        session.Store(new Team { Name = "Ops" });
+                        session.SaveChanges();
+                    }
+                }
+
+                using (var second = new ServerHost(instance.Record).Start())
+                {
+                    Assert.Equal(thumbprint, second.CertificateThumbprint);
+                    using (var session = second.DocumentStore.OpenSession())
+                        Assert.Equal("Ops", session.Load<Team>("teams-1").Name);
+                    Assert.Contains(new UserByTeamIndex().IndexName, second.DocumentStore.DatabaseCommands.GetIndexNames(0, 100));
+                }
+                Assert.True(Directory.Exists(Path.Combine(instance.HomeDirectory, "RavenDB")));
+            }
+        }
+    }
+}

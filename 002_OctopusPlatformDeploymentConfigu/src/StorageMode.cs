@@ -1,0 +1,8 @@
+namespace Octopus.Platform.Deployment.Configuration
+{
+    public enum StorageMode
+    {
+        Embedded,
+        External
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.ComponentModel.Composition.Hosting;
+using System.IO;
+using System.Linq;
+using Octopus.Platform.Deployment.Configuration;
+using Octopus.Platform.Documents.Persistence;
+using Raven.Client;
+using Raven.Client.Embedded;
+using Raven.Client.UniqueConstraints;
+using Octopus.Shared.Configuration;
+
+namespace Octopus.Server
+{
+    /// <summary>
+    /// Opens the instance's embedded document store and runs the store initializers.
+    /// </summary>
+    public static class DocumentStoreFactory
+    {
+        public static IDocumentStore Open(HomeConfiguration home, OctopusServerStorageConfiguration storage)
+        {
+            if (storage.StorageMode != StorageMode.Embedded)
+                throw new NotSupportedException("Only the embedded document store is supported; the storage mode is " + storage.StorageMode + ".");
+
+            var store = new EmbeddableDocumentStore { DataDirectory = Path.Combine(home.HomeDirectory, "RavenDB") };
+            store.Configuration.DefaultStorageTypeName = "munin";
+            store.Configuration.Port = storage.EmbeddedDatabaseListenPort;
+            return Initialize(store);
+        }
+
+        /// <summary>
+        /// The conventions, unique constraints and initializers every store of the server has.
+        /// </summary>
+        public static EmbeddableDocumentStore Initialize(EmbeddableDocumentStore store)
+        {
+            store.Conventions.IdentityPartsSeparator = "-";
+            store.RegisterListener(new UniqueConstraintsStoreListener());
+            store.Configuration.Catalog.Catalogs.Add(new AssemblyCatalog(typeof(UniqueConstraintsPutTrigger).Assembly));
+            store.Initialize();
+
+            var initializers = typeof(IInitializeDocumentStore).Assembly.GetTypes()
+                .Where(t => typeof(IInitializeDocumentStore).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface);
+            foreach (var initializer in initializers)
+                ((IInitializeDocumentStore)Activator.CreateInstance(initializer)).Initialize(store);
+            return store;
+        }
+    }
+}
