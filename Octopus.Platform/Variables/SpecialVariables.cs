@@ -117,6 +117,12 @@ namespace Octopus.Platform.Variables
             }
         }
 
+        public static class Task
+        {
+            public static readonly string Id = "Octopus.Task.Id";
+            public static readonly string Name = "Octopus.Task.Name";
+        }
+
         public static class Tentacle
         {
             public static class CurrentDeployment

@@ -8,7 +8,6 @@ using Octopus.Platform.Documents.Model.Variables;
 using Octopus.Platform.Model;
 using Octopus.Platform.Security.MasterKey;
 using Octopus.Platform.Variables;
-using Octopus.Platform.Util.Extensions;
 using Raven.Abstractions.Extensions;
 
 namespace Octopus.Platform.Deployment.Server.Manifest

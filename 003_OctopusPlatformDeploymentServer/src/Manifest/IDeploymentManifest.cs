@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Octopus.Platform.Documents.Model.Environments;
-using Octopus.Platform.Documents.Model.Packages;
 using Octopus.Platform.Documents.Model.Projects;
 using Octopus.Platform.Documents.Model.Variables;
 using Octopus.Platform.Variables;

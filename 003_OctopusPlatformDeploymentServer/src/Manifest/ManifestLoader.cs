@@ -32,7 +32,7 @@ namespace Octopus.Platform.Deployment.Server.Manifest
                 log.Verbose("Loading the deployment");
 
                 var deployment = await session.Include<Deployment>(d => d.DeploymentProcessId)
-                    .Include<Deployment>(d => d.ManifestVariableSetId)
+                    .Include(d => d.ManifestVariableSetId)
                     .LoadAsync<Deployment>(deploymentId);
 
                 if (deployment == null)

@@ -1,13 +1,15 @@
 using System;
 using System.Collections.Generic;
+using Octopus.Platform.Documents.Model.Variables;
 using Octopus.Platform.Model;
+using Octopus.Platform.Variables;
 
 namespace Octopus.Platform.Documents.Model.ServerTasks
 {
     /// <summary>
     /// A unit of background work: queued, run by the server, then completed in some state.
     /// </summary>
-    public class ServerTask : IDocument
+    public class ServerTask : IDocument, IContributeVariables
     {
         public ServerTask()
         {
@@ -30,6 +32,12 @@ namespace Octopus.Platform.Documents.Model.ServerTasks
         public string EnvironmentId { get; set; }
         public string ProjectId { get; set; }
         public Dictionary<string, object> Arguments { get; private set; }
+
+        public void ContributeVariables(VariableCollection variables)
+        {
+            variables.Add(SpecialVariables.Task.Id, Id);
+            variables.Add(SpecialVariables.Task.Name, Name);
+        }
     }
 
     public class Interruption : IDocument, IReferenceRelatedDocuments
