@@ -2,6 +2,9 @@ using System.Linq;
 using Raven.Client;
 using Raven.Client.Embedded;
 
+
+// Embedded stores share the compiled index cache of the test folder: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 namespace Octopus.Platform.Documents.Tests
 {
     public static class Stores

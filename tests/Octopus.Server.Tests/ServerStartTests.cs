@@ -13,6 +13,9 @@ using Pipefish.Transport.SecureTcp.MessageExchange.Contracts.V1;
 using Pipefish.Transport.SecureTcp.Streaming.Client;
 using Xunit;
 
+
+// Embedded stores share the compiled index cache of the test folder: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 namespace Octopus.Server.Tests
 {
     /// <summary>
