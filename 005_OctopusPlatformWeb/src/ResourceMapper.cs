@@ -168,7 +168,7 @@ namespace Octopus.Platform.Web
                                     resource.Links = LinkCollection.Self(WebRoutes.Api.DashboardConfigurations.Template);
                                 });
 
-            Map<DeploymentResource, Deployment>()
+            Map<DeploymentResource, Documents.Model.Projects.Deployment>()
                 .EnrichResource((deployment, resource) =>
                 {
                     resource.Links =

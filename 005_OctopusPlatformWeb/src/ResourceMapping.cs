@@ -363,7 +363,7 @@ namespace Octopus.Platform.Web
                 }
                 else if (typeof (ReferenceCollection).IsAssignableFrom(typeof (TProperty)))
                 {
-                    var existingList = (ReferenceCollection) getter((TSource) source);
+                    var existingList = (ReferenceCollection) (object) getter((TSource) source);
                     if (existingList == null)
                     {
 
@@ -376,7 +376,7 @@ namespace Octopus.Platform.Web
                 }
                 else if (typeof(TProperty).IsAssignableFrom(typeof(NamedReferenceItemCollection)))
                 {
-                    var existingList = (NamedReferenceItemCollection)getter((TSource)source);
+                    var existingList = (NamedReferenceItemCollection)(object)getter((TSource)source);
                     if (existingList == null)
                     {
                         existingList = new NamedReferenceItemCollection();
@@ -393,7 +393,7 @@ namespace Octopus.Platform.Web
                     // Reached only when AllowReuseExisting was set for this mapping. The incoming
                     // entries are added to the existing dictionary through AddRange instead of the
                     // dictionary being replaced.
-                    var existingDictionary = (Dictionary<string, object>)getter((TSource)source);
+                    var existingDictionary = (Dictionary<string, object>)(object)getter((TSource)source);
                     if (existingDictionary == null)
                     {
                         existingDictionary = new Dictionary<string, object>();

@@ -5,6 +5,7 @@ namespace Octopus.Platform.Diagnostics
     public interface ILog
     {
         void Verbose(string message);
+        void VerboseFormat(string format, params object[] args);
         void WarnFormat(string format, params object[] args);
         void Error(Exception error);
     }
@@ -24,6 +25,11 @@ namespace Octopus.Platform.Diagnostics
         public void Verbose(string message)
         {
             Write("VERBOSE", message);
+        }
+
+        public void VerboseFormat(string format, params object[] args)
+        {
+            Write("VERBOSE", string.Format(format, args));
         }
 
         public void WarnFormat(string format, params object[] args)

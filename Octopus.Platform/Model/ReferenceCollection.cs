@@ -24,6 +24,18 @@ namespace Octopus.Platform.Model
             Add(item);
         }
 
+        public ReferenceCollection Clone()
+        {
+            return new ReferenceCollection(this);
+        }
+
+        public void ReplaceAll(IEnumerable<string> items)
+        {
+            var replacements = new List<string>(items ?? new string[0]);
+            Clear();
+            UnionWith(replacements);
+        }
+
         public override string ToString()
         {
             return string.Join(", ", this);

@@ -15,6 +15,7 @@ using Octopus.Platform.Documents.Persistence;
 using Octopus.Platform.Model;
 using Octopus.Platform.Security;
 using Octopus.Platform.Security.Permissions;
+using Octopus.Platform.Web.Paging;
 using Raven.Client;
 using Raven.Client.Indexes;
 using Raven.Client.Linq;
@@ -107,7 +108,7 @@ namespace Octopus.Platform.Web.Api
 
                 // The self link omits skip and the template link omits it too. Pagination links
                 // are generated from the current skip, the page size and the total result count.
-                return Response.AsOctopusJson(this.Collection(resultDocuments, Options.ItemsPerPage, statistics, Octopus.Client.Model.LinkCollection.Self(ResolveLink(linkTemplate, new { parentId = id, skip = (string)null }))
+                return Response.AsOctopusJson(this.Collection<TResource>(resultDocuments, Options.ItemsPerPage, statistics, Octopus.Client.Model.LinkCollection.Self(ResolveLink(linkTemplate, new { parentId = id, skip = (string)null }))
                             .Add("Template", ResolveLink(linkTemplate, new { parentId = id }))
                             .Pagination(i => ResolveLink(linkTemplate, new { parentId = id, skip = i}), skip, Options.ItemsPerPage, statistics.TotalResults)), HttpStatusCode.OK);
             }

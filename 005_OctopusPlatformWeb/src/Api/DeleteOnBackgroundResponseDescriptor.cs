@@ -4,7 +4,6 @@ using System.Linq;
 using Nancy;
 using Nancy.Extensions;
 using Octopus.Client.Model;
-using Octopus.Platform.Documents.Indexes;
 using Octopus.Platform.Documents.Model;
 using Octopus.Platform.Documents.Model.Events;
 using Octopus.Platform.Documents.Model.ServerTasks;
@@ -110,7 +109,7 @@ namespace Octopus.Platform.Web.Api
                     .Where(r => r.References.Any(p => p == properId)) // use .Contains() instead if your ID is guaranteed to match case
                     .FetchAllUnsynchronized()
                     .Select(r => new { Rule = DeletionRules.GetRule(r.Relationship), Reference = r.AsReferencingDocument() })
-                    .Where(r => r.Rule.DeletionAction == DeletionAction.Veto)
+                    .Where(r => r.Rule.DeletionAction == DeletionAction.VetoDeletion)
                     .GroupBy(r => r.Rule, r => r.Reference)
                     .ToDictionary(r => r.Key, r => r.Distinct().ToList());
             }

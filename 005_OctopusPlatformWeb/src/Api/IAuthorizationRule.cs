@@ -91,7 +91,7 @@ namespace Octopus.Platform.Web.Api
     public interface ISpecialRuleContext
     {
         Request Request { get; }
-        object Parameters { get; }
+        dynamic Parameters { get; }
         Security.IOctopusPrincipal Principal { get; }
         /// <summary>
         /// Settable, so a rule can supply a response of its own for the request.

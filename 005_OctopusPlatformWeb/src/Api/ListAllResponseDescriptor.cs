@@ -4,7 +4,6 @@ using System.Linq;
 using Nancy;
 using Octopus.Platform.Documents.Model;
 using Octopus.Platform.Util;
-using Octopus.Platform.Util.Queries;
 using Pipefish;
 using Raven.Client;
 using Raven.Client.Indexes;

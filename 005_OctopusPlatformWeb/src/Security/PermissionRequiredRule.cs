@@ -65,7 +65,7 @@ namespace Octopus.Platform.Web.Security
         public RulePermissions GetRulePermissions(object model)
         {
             // The model is ignored; the same fixed permissions are reported for every request.
-            return new RulePermissions(requiredPermissions: requiredPermissions);
+            return new RulePermissions(null, null, requiredPermissions);
         }
     }
 }

@@ -4,7 +4,6 @@
  */
 using Nancy;
 using Octopus.Platform.Documents.Persistence;
-using Octopus.Platform.Model.Events;
 using Octopus.Platform.Web.Api;
 using Raven.Json.Linq;
 

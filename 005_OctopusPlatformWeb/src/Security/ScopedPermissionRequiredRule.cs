@@ -221,7 +221,7 @@ namespace Octopus.Platform.Web.Security
             return new RulePermissions(
                 projectId: propertiesToCheck.SingleOrDefault(id => id.StartsWith("projects", StringComparison.OrdinalIgnoreCase)),
                 environmentId: propertiesToCheck.SingleOrDefault(id => id.StartsWith("environments", StringComparison.OrdinalIgnoreCase)),
-                permissionsToCheck: new[] { permission });
+                permissions: new[] { permission });
         }
     }
 }

@@ -103,17 +103,4 @@ namespace Octopus.Platform.Documents.Model.Projects
         Outstanding,
         Resolved
     }
-
-    public enum DeploymentStepCondition
-    {
-        Success,
-        Failure,
-        Always
-    }
-
-    public enum DeploymentStepStartTrigger
-    {
-        StartAfterPrevious,
-        StartWithPrevious
-    }
 }

@@ -65,3 +65,15 @@ namespace Octopus.Platform.Documents.Model.Users
         string IDocument.Name { get { return InvitationCode; } }
     }
 }
+
+namespace Octopus.Platform.Documents.Model.Users
+{
+    /// <summary>
+    /// A group of the directory that teams can name as members.
+    /// </summary>
+    public class ExternalSecurityGroup
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+    }
+}

@@ -1,4 +1,4 @@
-namespace Octopus.Platform.Documents.Model.Variables
+namespace Octopus.Platform.Model
 {
     public class VariablePromptOptions
     {

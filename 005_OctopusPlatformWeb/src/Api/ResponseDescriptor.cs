@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+
+namespace Octopus.Platform.Web.Api
+{
+    /// <summary>
+    /// Describes how an operation is answered: the responder type that answers it, the rules that
+    /// run around it, and the resource types it deals in.
+    /// </summary>
+    public abstract class ResponseDescriptor : IResponseDescriptor, IHaveRules, IRelevant, IHaveDescription
+    {
+        readonly Type responderImplementationType;
+
+        protected ResponseDescriptor(Type responderImplementationType)
+        {
+            this.responderImplementationType = responderImplementationType;
+            Rules = new List<IRule>();
+            ResourceTypes = new List<Type>();
+        }
+
+        public List<IRule> Rules { get; private set; }
+
+        public List<Type> ResourceTypes { get; set; }
+
+        public string Description { get; set; }
+
+        public Type GetResponderType()
+        {
+            return responderImplementationType;
+        }
+    }
+
+    /// <summary>
+    /// A descriptor that runs rules of the given kind.
+    /// </summary>
+    public interface IHaveRules<TRule> : IHaveRules where TRule : IRule
+    {
+    }
+}
