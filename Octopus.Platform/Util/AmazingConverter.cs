@@ -29,6 +29,11 @@ namespace Octopus.Platform.Util
             var elementType = ElementType(type);
             if (elementType != null && value is IEnumerable && !(value is string))
             {
+                // Elements of another kind (documents to resources) are the caller's to copy: no list.
+                var sourceElementType = ElementType(value.GetType());
+                if (sourceElementType != null && !elementType.IsAssignableFrom(sourceElementType) && !IsSimple(elementType))
+                    return null;
+
                 var items = ((IEnumerable)value).Cast<object>().Select(item => Convert(item, elementType)).ToArray();
                 if (type.IsArray)
                 {
@@ -46,6 +51,13 @@ namespace Octopus.Platform.Util
             if (value is string && converter.CanConvertFrom(typeof(string)))
                 return converter.ConvertFromInvariantString((string)value);
             return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+        }
+
+        static bool IsSimple(Type type)
+        {
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(Guid)
+                || type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(TimeSpan);
         }
 
         static Type ElementType(Type type)

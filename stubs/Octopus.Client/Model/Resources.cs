@@ -8,8 +8,11 @@ namespace Octopus.Client.Model
 {
     public class ArtifactResource : Resource
     {
+        [WriteableOnCreate]
         public string Filename { get; set; }
+        [WriteableOnCreate]
         public string Source { get; set; }
+        [WriteableOnCreate]
         public ReferenceCollection RelatedDocumentIds { get; set; }
         public DateTimeOffset Created { get; set; }
         public string ProjectId { get; set; }
@@ -30,16 +33,22 @@ namespace Octopus.Client.Model
     public class ApiKeyResource : Resource
     {
         public string UserId { get; set; }
+        [WriteableOnCreate]
         public string Purpose { get; set; }
         public DateTimeOffset Created { get; set; }
     }
 
     public class TeamResource : Resource
     {
+        [Writeable][Trim]
         public string Name { get; set; }
+        [Writeable]
         public ReferenceCollection MemberUserIds { get; set; }
+        [Writeable]
         public ReferenceCollection UserRoleIds { get; set; }
+        [Writeable]
         public ReferenceCollection ProjectIds { get; set; }
+        [Writeable]
         public ReferenceCollection EnvironmentIds { get; set; }
     }
 
@@ -49,6 +58,7 @@ namespace Octopus.Client.Model
 
     public class UserRoleResource : Resource
     {
+        [Writeable][Trim]
         public string Name { get; set; }
         public List<string> PermissionDescriptions { get; set; }
     }
@@ -76,7 +86,9 @@ namespace Octopus.Client.Model
 
     public class DashboardConfigurationResource : Resource
     {
+        [Writeable]
         public ReferenceCollection IncludedProjectIds { get; set; }
+        [Writeable]
         public ReferenceCollection IncludedEnvironmentIds { get; set; }
     }
 
@@ -85,20 +97,28 @@ namespace Octopus.Client.Model
         public string Name { get; set; }
         public DateTimeOffset Created { get; set; }
         public string ProjectId { get; set; }
+        [WriteableOnCreate]
         public string EnvironmentId { get; set; }
+        [WriteableOnCreate]
         public string ReleaseId { get; set; }
         public string TaskId { get; set; }
         public string DeploymentProcessId { get; set; }
         public string ManifestVariableSetId { get; set; }
+        [WriteableOnCreate]
         public bool ForcePackageRedeployment { get; set; }
+        [WriteableOnCreate]
         public bool UseGuidedFailure { get; set; }
+        [WriteableOnCreate]
         public ReferenceCollection SpecificMachineIds { get; set; }
     }
 
     public class EnvironmentResource : Resource
     {
+        [Writeable][Trim]
         public string Name { get; set; }
+        [Writeable]
         public string Description { get; set; }
+        [Writeable]
         public int SortOrder { get; set; }
     }
 
@@ -126,20 +146,31 @@ namespace Octopus.Client.Model
 
     public class FeedResource : Resource
     {
+        [Writeable][Trim]
         public string Name { get; set; }
+        [Writeable][Trim]
         public string FeedUri { get; set; }
+        [Writeable]
         public string Username { get; set; }
     }
 
     public class MachineResource : Resource
     {
+        [Writeable][Trim]
         public string Name { get; set; }
+        [Writeable]
         public bool IsDisabled { get; set; }
+        [WriteableOnCreate][Squid]
         public string Squid { get; set; }
+        [Writeable][Trim]
         public string Thumbprint { get; set; }
+        [Writeable]
         public string Uri { get; set; }
+        [Writeable]
         public string CommunicationStyle { get; set; }
+        [Writeable]
         public ReferenceCollection EnvironmentIds { get; set; }
+        [Writeable]
         public ReferenceCollection Roles { get; set; }
         public bool? NeedsUpgrading { get; set; }
         public string StatusSummary { get; set; }
@@ -148,15 +179,22 @@ namespace Octopus.Client.Model
 
     public class ProjectResource : Resource
     {
+        [Writeable][Trim]
         public string Name { get; set; }
         public string Slug { get; set; }
+        [Writeable]
         public string Description { get; set; }
+        [Writeable]
         public string ProjectGroupId { get; set; }
+        [Writeable]
         public string LifecycleId { get; set; }
         public string DeploymentProcessId { get; set; }
         public string VariableSetId { get; set; }
+        [Writeable]
         public ReferenceCollection IncludedLibraryVariableSetIds { get; set; }
+        [Writeable]
         public bool DefaultToSkipIfAlreadyInstalled { get; set; }
+        [Writeable]
         public bool AutoCreateRelease { get; set; }
         public VersioningStrategyResource VersioningStrategy { get; set; }
         public ReleaseCreationStrategyResource ReleaseCreationStrategy { get; set; }
@@ -164,22 +202,29 @@ namespace Octopus.Client.Model
 
     public class LibraryVariableSetResource : Resource
     {
+        [Writeable][Trim]
         public string Name { get; set; }
         public string VariableSetId { get; set; }
     }
 
     public class ProjectGroupResource : Resource
     {
+        [Writeable][Trim]
         public string Name { get; set; }
+        [Writeable]
         public string Description { get; set; }
+        [Writeable]
         public ReferenceCollection EnvironmentIds { get; set; }
     }
 
     public class ReleaseResource : Resource
     {
+        [WriteableOnCreate][Trim]
         public string Version { get; set; }
+        [Writeable]
         public string ReleaseNotes { get; set; }
         public DateTimeOffset Assembled { get; set; }
+        [WriteableOnCreate]
         public string ProjectId { get; set; }
         public string VersionByProject { get; set; }
         public string ProjectVariableSetSnapshotId { get; set; }
@@ -196,19 +241,28 @@ namespace Octopus.Client.Model
 
     public class LifecycleResource : Resource
     {
+        [Writeable][Trim]
         public string Name { get; set; }
+        [Writeable]
         public string Description { get; set; }
+        [Writeable]
         public RetentionPeriod ReleaseRetentionPolicy { get; set; }
+        [Writeable]
         public RetentionPeriod TentacleRetentionPolicy { get; set; }
         public List<PhaseResource> Phases { get; } = new List<PhaseResource>();
     }
 
     public class SmtpConfigurationResource : Resource
     {
+        [Writeable]
         public string SendEmailFrom { get; set; }
+        [Writeable][Trim]
         public string SmtpHost { get; set; }
+        [Writeable]
         public int SmtpPort { get; set; }
+        [Writeable]
         public string SmtpLogin { get; set; }
+        [Writeable]
         public bool EnableSsl { get; set; }
     }
 
@@ -225,12 +279,14 @@ namespace Octopus.Client.Model
 
     public class BackupConfigurationResource : Resource
     {
+        [Writeable]
         public string BackupToDirectory { get; set; }
         public bool IsMasterKeyBackedUp { get; set; }
         public bool BackupAutomatically { get; set; }
         public TimeSpan? BackupEvery { get; set; }
         public TimeSpan? StartingFrom { get; set; }
         public DateTimeOffset? NextDue { get; set; }
+        [Writeable]
         public RetentionPeriod Retention { get; set; }
     }
 
@@ -255,9 +311,13 @@ namespace Octopus.Client.Model
 
     public class UserResource : Resource
     {
+        [WriteableOnCreate][Trim]
         public string Username { get; set; }
+        [Writeable][Trim]
         public string DisplayName { get; set; }
+        [Writeable][Trim]
         public string EmailAddress { get; set; }
+        [Writeable]
         public bool IsActive { get; set; }
         public Guid IdentificationToken { get; set; }
         public bool IsRequestor { get; set; }
