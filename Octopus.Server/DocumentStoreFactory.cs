@@ -3,8 +3,10 @@ using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
 using Octopus.Platform.Deployment.Configuration;
+using Octopus.Platform.Documents.Model.Environments;
 using Octopus.Platform.Documents.Persistence;
 using Raven.Client;
+using Raven.Client.Document;
 using Raven.Client.Embedded;
 using Raven.Client.UniqueConstraints;
 using Octopus.Shared.Configuration;
@@ -33,6 +35,8 @@ namespace Octopus.Server
         public static EmbeddableDocumentStore Initialize(EmbeddableDocumentStore store)
         {
             store.Conventions.IdentityPartsSeparator = "-";
+            // Environments are known by the group "environments" ("environments-1"), as the rules name them.
+            store.Conventions.FindTypeTagName = type => type == typeof(DeploymentEnvironment) ? "Environments" : DocumentConvention.DefaultTypeTagName(type);
             store.RegisterListener(new UniqueConstraintsStoreListener());
             store.Configuration.Catalog.Catalogs.Add(new AssemblyCatalog(typeof(UniqueConstraintsPutTrigger).Assembly));
             store.Initialize();

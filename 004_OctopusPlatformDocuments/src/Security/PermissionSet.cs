@@ -8,7 +8,8 @@ namespace Octopus.Platform.Documents.Security
 {
     /// <summary>
     /// The permissions that teams grant: each team grants the permissions of its user roles to its
-    /// members, restricted to the team's projects and environments where it names any.
+    /// members, restricted to the team's projects and environments where it names any. Whoever
+    /// may administer the system holds every permission.
     /// </summary>
     public class PermissionSet : IPermissionSet
     {
@@ -37,13 +38,18 @@ namespace Octopus.Platform.Documents.Security
 
         public ReferenceCollection SuggestTeams(Permission permission, AuthorizationRequest request)
         {
-            return new ReferenceCollection(grants.Where(g => g.Value == permission && Restrictions(g.Key).Covers(request)).Select(g => g.Key.Id));
+            return new ReferenceCollection(grants.Where(g => Grants(g.Value, permission) && Restrictions(g.Key).Covers(request)).Select(g => g.Key.Id));
         }
 
         public IList<RestrictedGrant> GetRestrictions(Permission permission, string userId, IList<string> externalGroupIds)
         {
-            return grants.Where(g => g.Value == permission && g.Key.MemberUserIds.Contains(userId))
+            return grants.Where(g => Grants(g.Value, permission) && g.Key.MemberUserIds.Contains(userId))
                 .Select(g => Restrictions(g.Key)).ToList();
+        }
+
+        static bool Grants(Permission granted, Permission permission)
+        {
+            return granted == permission || granted == Permission.AdministerSystem;
         }
 
         static RestrictedGrant Restrictions(Team team)

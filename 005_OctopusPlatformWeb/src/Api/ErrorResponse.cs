@@ -12,7 +12,7 @@ namespace Octopus.Platform.Web.Api
     {
         public static Response FromMessage(HttpStatusCode statusCode, string message, params string[] errors)
         {
-            var response = new JsonResponse(new { ErrorMessage = message, Errors = errors }, new DefaultJsonSerializer());
+            var response = new JsonResponse(new { ErrorMessage = message, Errors = errors }, new Nancy.Serialization.JsonNet.JsonNetSerializer());
             response.StatusCode = statusCode;
             return response;
         }

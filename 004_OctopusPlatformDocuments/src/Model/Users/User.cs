@@ -40,6 +40,7 @@ namespace Octopus.Platform.Documents.Model.Users
         public string Id { get; protected set; }
         public string UserId { get; set; }
         public string Purpose { get; set; }
+        public string ApiKeyHashed { get; set; }
         public DateTimeOffset Created { get; set; }
 
         string IDocument.Name { get { return Purpose; } }
