@@ -40,6 +40,8 @@ namespace Octopus.Platform.Web.Tests
             Put["/api/environments/{id}"] = Modify<DeploymentEnvironment, EnvironmentResource>();
             Delete["/api/environments/{id}"] = DeleteOnBackground<DeploymentEnvironment, EnvironmentResource>();
             Post["/api/machines"] = Create<Machine, MachineResource>().WithRule(new Octopus.Platform.Web.Api.PersistenceRules.NormalizeMachineRoleRule());
+            Post["/api/environments/open"] = Create<DeploymentEnvironment, EnvironmentResource>().AllowEveryone();
+            Get["/api/interruptions"] = Index<InterruptionsIndex, Octopus.Platform.Documents.Model.ServerTasks.Interruption, InterruptionResource>().WithLinkTemplate("~/api/interruptions{?skip}").RequireScopedPermission(Permission.InterruptionViewSubmit);
             Get["/api/unsupported"] = NotSupported().AllowAnonymousAccess();
         }
     }
@@ -106,6 +108,15 @@ namespace Octopus.Platform.Web.Tests
 
     static class StoreExtensions
     {
+        /// <summary>
+        /// Gives a document the id it is stored under, as the store does.
+        /// </summary>
+        public static T WithId<T>(this T document, string id)
+        {
+            typeof(T).GetProperty("Id").SetValue(document, id);
+            return document;
+        }
+
         public static void Save(this IDocumentStore store, params object[] documents)
         {
             using (var session = store.OpenSession())

@@ -5,7 +5,9 @@ using Octopus.Platform.Documents.Model.Environments;
 using Octopus.Platform.Documents.Model.Events;
 using Octopus.Platform.Documents.Model.ServerTasks;
 using Octopus.Platform.Documents.Persistence.Deletion;
+using Octopus.Platform.Documents.Persistence.Indexes;
 using Octopus.Platform.Model;
+using Raven.Client;
 using Xunit;
 
 namespace Octopus.Platform.Web.Tests
@@ -46,6 +48,8 @@ namespace Octopus.Platform.Web.Tests
                     Assert.Equal(new[] { "Created", "Modified" }, session.Query<Event>().Customize(q => q.WaitForNonStaleResults()).Where(e => e.EnvironmentId == id).ToList().Select(e => e.Category.ToString()).OrderBy(c => c));
 
                 api.Store.Save(new Machine { Name = "web01", EnvironmentIds = { id } });
+                using (var session = api.Store.OpenSession())
+                    session.Query<ReferencedDocumentsIndex.Result, ReferencedDocumentsIndex>().Customize(q => q.WaitForNonStaleResults()).AsProjection<ReferencedDocumentsIndex.Result>().ToList();
                 var vetoed = api.Send("DELETE", "/api/environments/" + id, apiKey: api.AdminKey);
                 Assert.Equal(HttpStatusCode.BadRequest, vetoed.Status);
                 Assert.Contains("web01", vetoed.Body);

@@ -22,7 +22,7 @@ using Raven.Client.Linq;
 
 namespace Octopus.Platform.Web.Api
 {
-    public class ChildIndexResponseDescriptor<TIndex, TIndexResult, TParentModel, TChildModel, TParentResource, TResource> : ModelResponseDescriptor, IPaginated, ICustomQuery<TIndexResult>
+    public class ChildIndexResponseDescriptor<TIndex, TIndexResult, TParentModel, TChildModel, TParentResource, TResource> : ModelResponseDescriptor, IPaginated, ICustomQuery<TIndexResult>, IHaveRules<IQueryRule>
         where TIndex : AbstractIndexCreationTask, new()
         where TParentModel : class
         where TResource : new()

@@ -9,7 +9,7 @@ using Raven.Client.Linq;
 
 namespace Octopus.Platform.Web.Api
 {
-    public class IndexResponseDescriptor<TIndex, TModel, TResource> : ModelResponseDescriptor, IPaginated, ICustomQuery<TModel>
+    public class IndexResponseDescriptor<TIndex, TModel, TResource> : ModelResponseDescriptor, IPaginated, ICustomQuery<TModel>, IHaveRules<IQueryRule>
         where TIndex : AbstractIndexCreationTask, new()
         where TResource : new()
     {

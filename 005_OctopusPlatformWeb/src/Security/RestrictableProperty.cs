@@ -19,7 +19,7 @@ namespace Octopus.Platform.Web.Security
         private readonly PropertyInfo pi;
         private readonly Func<object, string> getValue;
 
-        public RestrictableProperty(string description, string scope, PropertyInfo pi)
+        public RestrictableProperty(string scope, string description, PropertyInfo pi)
         {
             this.description = description;
             this.scope = scope;
