@@ -160,7 +160,7 @@ namespace Octopus.Client.Model
         public string Name { get; set; }
         [Writeable]
         public bool IsDisabled { get; set; }
-        [WriteableOnCreate][Squid]
+        [WriteableOnCreate][Squid][Trim]
         public string Squid { get; set; }
         [Writeable][Trim]
         public string Thumbprint { get; set; }
