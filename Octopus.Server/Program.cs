@@ -8,6 +8,9 @@ using Mono.Unix.Native;
 using System.Security.Cryptography.X509Certificates;
 using Octopus.Platform.Documents.Model.Certificates;
 using Octopus.Platform.Security.MasterKey;
+using Nancy.Hosting.Self;
+using Octopus.Platform.Documents.Persistence.Deletion;
+using Octopus.Server.Web;
 using Octopus.Shared.Configuration;
 using Raven.Client;
 using Octopus.Shared.Security;
@@ -82,6 +85,10 @@ namespace Octopus.Server
         readonly ApplicationInstanceRecord instance;
         SecureTcpServerDistributor distributor;
         SecureTcpServer communicationsServer;
+        Autofac.IContainer container;
+        NancyHost webHost;
+        Timer deleteTasks;
+        readonly object deleteTasksSync = new object();
 
         public ServerHost(ApplicationInstanceRecord instance)
         {
@@ -121,7 +128,36 @@ namespace Octopus.Server
                 router.BuildClientHandler());
             communicationsServer.Start();
             Console.WriteLine("Listening for Secure TCP clients on port " + communications.ServicesPort + " with certificate " + CertificateThumbprint);
+
+            var webPortal = new WebPortalConfiguration(settings);
+            container = WebHost.CreateContainer(DocumentStore, encryption, new DistributionStatus(distributor), webPortal.GuestLoginEnabled);
+            var prefixes = webPortal.ListenPrefixes.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(p => new Uri(p.Trim())).ToArray();
+            webHost = new NancyHost(new OctopusBootstrapper(container), new HostConfiguration { RewriteLocalhost = false, UrlReservations = new UrlReservations { CreateAutomatically = false } }, prefixes);
+            webHost.Start();
+            Console.WriteLine("Serving the API on " + string.Join(", ", prefixes.Select(p => p.ToString())));
+
+            deleteTasks = new Timer(RunDeleteTasks, null, TimeSpan.Zero, TimeSpan.FromSeconds(5));
             return this;
+        }
+
+        /// <summary>
+        /// Runs the queued delete tasks, one pass at a time.
+        /// </summary>
+        void RunDeleteTasks(object state)
+        {
+            if (!Monitor.TryEnter(deleteTasksSync)) return;
+            try
+            {
+                new DeleteTaskRunner(DocumentStore).RunQueued();
+            }
+            catch (Exception error)
+            {
+                Console.Error.WriteLine("Running the delete tasks failed: " + error);
+            }
+            finally
+            {
+                Monitor.Exit(deleteTasksSync);
+            }
         }
 
         /// <summary>
@@ -145,6 +181,9 @@ namespace Octopus.Server
 
         public void Dispose()
         {
+            if (deleteTasks != null) deleteTasks.Dispose();
+            if (webHost != null) webHost.Stop();
+            if (container != null) container.Dispose();
             if (communicationsServer != null) communicationsServer.Dispose();
             if (distributor != null) distributor.Dispose();
             if (DocumentStore != null) DocumentStore.Dispose();

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using Octopus.Client;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Security;
 using Pipefish.Transport.SecureTcp;
@@ -28,15 +29,14 @@ namespace Octopus.Server.Tests
             Name = "test-" + Guid.NewGuid().ToString("N");
             HomeDirectory = Path.Combine(Path.GetTempPath(), Name);
             Directory.CreateDirectory(HomeDirectory);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            ServicesPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            ServicesPort = FreePort();
+            ListenPrefix = "http://localhost:" + FreePort() + "/";
 
             var file = Path.Combine(HomeDirectory, "OctopusServer.config");
             var settings = new XmlFileKeyValueStore(file);
             var home = new HomeConfiguration(ApplicationName.OctopusServer, settings) { HomeDirectory = HomeDirectory };
             new CommunicationsConfiguration(settings, home) { ServicesPort = ServicesPort };
+            new WebPortalConfiguration(settings) { ListenPrefixes = ListenPrefix };
             settings.Save();
             Record = new ApplicationInstanceRecord(Name, ApplicationName.OctopusServer, file);
             new ApplicationInstanceStore().SaveInstance(Record);
@@ -45,18 +45,28 @@ namespace Octopus.Server.Tests
         public string Name { get; private set; }
         public string HomeDirectory { get; private set; }
         public int ServicesPort { get; private set; }
+        public string ListenPrefix { get; private set; }
         public ApplicationInstanceRecord Record { get; private set; }
 
         public void Dispose()
         {
             new ApplicationInstanceStore().DeleteInstance(Record);
         }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
     }
 
     public class ServerStartTests
     {
         [Fact]
-        public void TheStartedServerAcceptsAStreamAndAMessageExchangeAndStopsCleanly()
+        public void TheStartedServerServesItsApiAcceptsAStreamAndAMessageExchangeAndStopsCleanly()
         {
             using (var instance = new TestInstance())
             {
@@ -70,7 +80,9 @@ namespace Octopus.Server.Tests
                 try
                 {
                     var thumbprint = Regex.Match(process.StandardOutput.ReadLine(), "certificate ([0-9A-F]+)").Groups[1].Value;
+                    Assert.Equal("Serving the API on " + instance.ListenPrefix, process.StandardOutput.ReadLine());
                     Assert.Equal("The server is running. Press Ctrl+C to stop.", process.StandardOutput.ReadLine());
+                    Assert.Equal("3.0.0", new OctopusRepository(new OctopusServerEndpoint(instance.ListenPrefix)).Client.RootDocument.ApiVersion);
                     var root = new Uri("https://localhost:" + instance.ServicesPort + "/");
                     var client = new CertificateGenerator().GenerateNew("CN=client");
 

@@ -47,7 +47,7 @@ namespace Octopus.Client.Serialization
             foreach (var link in (LinkCollection)value)
             {
                 writer.WritePropertyName(link.Key);
-                writer.WriteValue(link.Value != null && link.Value.StartsWith("~") ? baseUrl().TrimEnd('/') + link.Value.Substring(1) : link.Value);
+                writer.WriteValue(link.Value != null && link.Value.StartsWith("~", StringComparison.Ordinal) ? (baseUrl() ?? "").TrimEnd('/') + link.Value.Substring(1) : link.Value);
             }
             writer.WriteEndObject();
         }

@@ -1,18 +1,36 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
 using Octopus.Platform.Model;
 using Octopus.Platform.Security.Permissions;
+using Raven.Client.UniqueConstraints;
 
 namespace Octopus.Platform.Documents.Model.Users
 {
     public class User : IDocument
     {
         public string Id { get; protected set; }
+
+        [UniqueConstraint(CaseInsensitive = true)]
+        [UniqueConstraintMessage("A user named '{0}' already exists.")]
         public string Username { get; set; }
         public string DisplayName { get; set; }
         public string EmailAddress { get; set; }
         public bool IsActive { get; set; }
         public Guid IdentificationToken { get; set; }
+        public string PasswordHashed { get; set; }
+
+        /// <summary>
+        /// Keeps the password as a salted PBKDF2 hash: "iterations$salt$hash", both in base64.
+        /// </summary>
+        public void SetPassword(string password)
+        {
+            const int iterations = 10000;
+            var salt = new byte[16];
+            RandomNumberGenerator.Create().GetBytes(salt);
+            using (var pbkdf2 = new Rfc2898DeriveBytes(password, salt, iterations))
+                PasswordHashed = iterations + "$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(pbkdf2.GetBytes(32));
+        }
 
         string IDocument.Name { get { return Username; } }
     }
