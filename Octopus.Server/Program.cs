@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,6 +8,8 @@ using Mono.Unix;
 using Mono.Unix.Native;
 using System.Security.Cryptography.X509Certificates;
 using Octopus.Platform.Documents.Model.Certificates;
+using Octopus.Platform.Documents.Model.Environments;
+using Octopus.Platform.Documents.Persistence.Indexes;
 using Octopus.Platform.Security.MasterKey;
 using Nancy.Hosting.Self;
 using Octopus.Platform.Documents.Persistence.Deletion;
@@ -117,6 +120,7 @@ namespace Octopus.Server
 
             MessageStore = new InMemoryMessageStore();
             distributor = new SecureTcpServerDistributor(MessageStore);
+            var trustedThumbprints = RegisterMachines();
             var router = new Router();
             new MessageExchangeModule(distributor).AddRoutes(router);
             new StreamingModule(new FileSystemStreamStore(Path.Combine(home.HomeDirectory, "Streams"))).AddRoutes(router);
@@ -124,7 +128,9 @@ namespace Octopus.Server
             communicationsServer = new SecureTcpServer(
                 new IPEndPoint(IPAddress.Any, communications.ServicesPort),
                 certificate,
-                (clientEndPoint, clientCertificate) => AuthorizationResult.Authorized,
+                (clientEndPoint, clientCertificate) => trustedThumbprints.Contains(clientCertificate.Thumbprint)
+                    ? AuthorizationResult.Authorized
+                    : AuthorizationResult.Failed("The client certificate " + clientCertificate.Thumbprint + " is not one of a known machine."),
                 router.BuildClientHandler());
             communicationsServer.Start();
             Console.WriteLine("Listening for Secure TCP clients on port " + communications.ServicesPort + " with certificate " + CertificateThumbprint);
@@ -158,6 +164,26 @@ namespace Octopus.Server
             {
                 Monitor.Exit(deleteTasksSync);
             }
+        }
+
+        /// <summary>
+        /// Each stored machine that polls (its space and certificate known) gets a message exchange
+        /// endpoint; their thumbprints are the clients the Secure TCP server trusts.
+        /// </summary>
+        HashSet<string> RegisterMachines()
+        {
+            var thumbprints = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (var session = DocumentStore.OpenSession())
+            {
+                var machines = session.Query<Machine, MachinesIndex>().Customize(q => q.WaitForNonStaleResultsAsOfNow(TimeSpan.FromMinutes(1)))
+                    .Where(m => !m.IsDisabled).Take(1024).ToList();
+                foreach (var machine in machines.Where(m => !string.IsNullOrEmpty(m.Squid) && !string.IsNullOrEmpty(m.Thumbprint)))
+                {
+                    distributor.AddEndpoint(machine.Squid, machine.Thumbprint);
+                    thumbprints.Add(machine.Thumbprint);
+                }
+            }
+            return thumbprints;
         }
 
         /// <summary>

@@ -6,11 +6,15 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Octopus.Client;
+using Octopus.Platform.Documents.Model.Environments;
+using Pipefish;
+using Pipefish.Core;
+using Pipefish.Transport;
+using Pipefish.Transport.SecureTcp.MessageExchange.Client;
+using System.Threading;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Security;
 using Pipefish.Transport.SecureTcp;
-using Pipefish.Transport.SecureTcp.Client;
-using Pipefish.Transport.SecureTcp.MessageExchange.Contracts.V1;
 using Pipefish.Transport.SecureTcp.Streaming.Client;
 using Xunit;
 
@@ -48,6 +52,21 @@ namespace Octopus.Server.Tests
         public string ListenPrefix { get; private set; }
         public ApplicationInstanceRecord Record { get; private set; }
 
+        /// <summary>
+        /// Stores a machine in the instance's document store before the server starts.
+        /// </summary>
+        public void StoreMachine(Machine machine)
+        {
+            var settings = new XmlFileKeyValueStore(Record.ConfigurationFilePath);
+            using (var store = DocumentStoreFactory.Open(new HomeConfiguration(ApplicationName.OctopusServer, settings), new OctopusServerStorageConfiguration(settings)))
+            using (var session = store.OpenSession())
+            {
+                session.Store(machine);
+                session.SaveChanges();
+            }
+            settings.Save();
+        }
+
         public void Dispose()
         {
             new ApplicationInstanceStore().DeleteInstance(Record);
@@ -70,30 +89,47 @@ namespace Octopus.Server.Tests
         {
             using (var instance = new TestInstance())
             {
+                var tentacle = new CertificateGenerator().GenerateNew("CN=tentacle");
+                instance.StoreMachine(new Machine { Name = "tentacle", Squid = "SQ-TENTACLE", Thumbprint = tentacle.Thumbprint, CommunicationStyle = CommunicationStyle.TentacleActive });
+
                 var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Octopus.Server.exe");
                 var process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --instance=\"" + instance.Name + "\"")
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
-                    RedirectStandardInput = true
+                    RedirectStandardInput = true,
+                    RedirectStandardError = true
                 });
+                var errors = new System.Text.StringBuilder();
+                process.ErrorDataReceived += (sender, e) => { lock (errors) errors.AppendLine(e.Data); };
+                process.BeginErrorReadLine();
                 try
                 {
-                    var thumbprint = Regex.Match(process.StandardOutput.ReadLine(), "certificate ([0-9A-F]+)").Groups[1].Value;
+                    var first = process.StandardOutput.ReadLine();
+                    Assert.True(first != null, "The server did not start: " + errors);
+                    var thumbprint = Regex.Match(first, "certificate ([0-9A-F]+)").Groups[1].Value;
                     Assert.Equal("Serving the API on " + instance.ListenPrefix, process.StandardOutput.ReadLine());
                     Assert.Equal("The server is running. Press Ctrl+C to stop.", process.StandardOutput.ReadLine());
                     Assert.Equal("3.0.0", new OctopusRepository(new OctopusServerEndpoint(instance.ListenPrefix)).Client.RootDocument.ApiVersion);
                     var root = new Uri("https://localhost:" + instance.ServicesPort + "/");
-                    var client = new CertificateGenerator().GenerateNew("CN=client");
 
-                    var receipt = StreamSender.Send(new MemoryStream(new byte[] { 1, 2, 3 }), root, client, thumbprint);
+                    var receipt = StreamSender.Send(new MemoryStream(new byte[] { 1, 2, 3 }), root, tentacle, thumbprint);
                     Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Directory.GetFiles(Path.Combine(instance.HomeDirectory, "Streams")).Single()));
                     Assert.Equal(3, receipt.Length);
+                    var stranger = Assert.Throws<PipefishException>(() => StreamSender.Send(new MemoryStream(new byte[] { 1 }), root, new CertificateGenerator().GenerateNew("CN=stranger"), thumbprint));
+                    Assert.Contains("Unauthorized", stranger.Message);
 
-                    var exchange = new SecureTcpRequest(Method.Post, new Uri(root, "mx/v1"), thumbprint, (object)new MessageExchangeRequest { SubscriberSpace = "unregistered", PublishedMessages = new Pipefish.Core.Message[0] });
-                    var answer = new SecureTcpClient(client).Send(exchange);
-                    Assert.Equal(StatusCode.BadRequest, answer.StatusCode);
-                    Assert.Contains("no longer valid", answer.ReadContentAsText());
+                    var store = new InMemoryMessageStore();
+                    using (var client = new SecureTcpClientDistributor(store))
+                    {
+                        client.AddEndpointMapping("SQ-TENTACLE", tentacle, "octopus", thumbprint, root, new[] { TimeSpan.FromMilliseconds(200) });
+                        store.Store(new Message(new ActorId("deployer", "SQ-TENTACLE"), new ActorId("server", "octopus"), new Ping()));
+                        for (var i = 0; i < 50 && store.GetUnconfirmed("octopus").Count != 0; i++) Thread.Sleep(200);
+                        Assert.Empty(store.GetUnconfirmed("octopus"));
+                        ConnectionStatus status;
+                        Assert.True(client.TryGetConnectionStatus("octopus", out status));
+                        Assert.True(status.IsConnected);
+                    }
 
                     Process.Start("kill", "-TERM " + process.Id).WaitForExit();
                     Assert.True(process.WaitForExit(10000));
@@ -106,6 +142,10 @@ namespace Octopus.Server.Tests
                 }
             }
         }
+    }
+
+    public class Ping : IMessage
+    {
     }
 }
 
