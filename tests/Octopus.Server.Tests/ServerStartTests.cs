@@ -59,10 +59,15 @@ namespace Octopus.Server.Tests
         {
             var settings = new XmlFileKeyValueStore(Record.ConfigurationFilePath);
             using (var store = DocumentStoreFactory.Open(new HomeConfiguration(ApplicationName.OctopusServer, settings), new OctopusServerStorageConfiguration(settings)))
-            using (var session = store.OpenSession())
             {
-                session.Store(machine);
-                session.SaveChanges();
+                using (var session = store.OpenSession())
+                {
+                    session.Store(machine);
+                    session.SaveChanges();
+                }
+                // The store is closed only once its indexes have caught up, as the server would leave it.
+                while (store.DatabaseCommands.GetStatistics().StaleIndexes.Length != 0)
+                    Thread.Sleep(100);
             }
             settings.Save();
         }
