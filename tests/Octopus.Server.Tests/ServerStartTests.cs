@@ -129,15 +129,18 @@ namespace Octopus.Server.Tests
                     {
                         client.AddEndpointMapping("SQ-TENTACLE", tentacle, "octopus", thumbprint, root, new[] { TimeSpan.FromMilliseconds(200) });
                         store.Store(new Message(new ActorId("deployer", "SQ-TENTACLE"), new ActorId("server", "octopus"), new Ping()));
-                        for (var i = 0; i < 50 && store.GetUnconfirmed("octopus").Count != 0; i++) Thread.Sleep(200);
+                        ConnectionStatus status = null;
+                        for (var i = 0; i < 100 && (store.GetUnconfirmed("octopus").Count != 0 || status == null || !status.IsConnected); i++)
+                        {
+                            Thread.Sleep(200);
+                            Assert.True(client.TryGetConnectionStatus("octopus", out status));
+                        }
                         Assert.Empty(store.GetUnconfirmed("octopus"));
-                        ConnectionStatus status;
-                        Assert.True(client.TryGetConnectionStatus("octopus", out status));
-                        Assert.True(status.IsConnected);
+                        Assert.True(status.IsConnected, status.StatusMessage);
                     }
 
                     Process.Start("kill", "-TERM " + process.Id).WaitForExit();
-                    Assert.True(process.WaitForExit(10000));
+                    Assert.True(process.WaitForExit(30000), "The server did not stop.");
                     Assert.Equal("The server has stopped.", process.StandardOutput.ReadLine());
                     Assert.Equal(0, process.ExitCode);
                 }

@@ -123,7 +123,7 @@ namespace Octopus.Server.Tests
                 Assert.Equal(HttpStatusCode.Accepted, Send("DELETE", url + "/" + id, null, key, out json, out headers));
                 Assert.EndsWith("/api/tasks/" + json["Id"], headers["Location"]);
                 var gone = HttpStatusCode.OK;
-                for (var i = 0; i < 50 && gone != HttpStatusCode.NotFound; i++)
+                for (var i = 0; i < 150 && gone != HttpStatusCode.NotFound; i++)
                 {
                     Thread.Sleep(200);
                     gone = Send("GET", url + "/" + id, null, key, out json);

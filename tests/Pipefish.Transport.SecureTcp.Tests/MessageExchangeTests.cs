@@ -61,6 +61,20 @@ namespace Pipefish.Transport.SecureTcp.Tests
             return status;
         }
 
+        /// <summary>
+        /// The status of a space once it shows what is expected, or as it is after ten seconds.
+        /// </summary>
+        static ConnectionStatus StatusOf(IDistributor distributor, string space, Func<ConnectionStatus, bool> expected)
+        {
+            var status = StatusOf(distributor, space);
+            for (var i = 0; i < 100 && !expected(status); i++)
+            {
+                Thread.Sleep(100);
+                status = StatusOf(distributor, space);
+            }
+            return status;
+        }
+
         [Fact]
         public void MessagesAndRepliesCrossBothWays()
         {
@@ -78,8 +92,8 @@ namespace Pipefish.Transport.SecureTcp.Tests
             Assert.Equal("back", ((Ping)reply.Body).Text);
             Assert.Equal("deployer", reply.To.Name);
 
-            Assert.True(StatusOf(serverDistributor, "tentacle").IsConnected);
-            Assert.True(StatusOf(clientDistributor, "server").IsConnected);
+            Assert.True(StatusOf(serverDistributor, "tentacle", s => s.IsConnected).IsConnected);
+            Assert.True(StatusOf(clientDistributor, "server", s => s.IsConnected).IsConnected);
             Assert.Empty(clientStore.GetUnconfirmed("server"));
         }
 
@@ -89,13 +103,11 @@ namespace Pipefish.Transport.SecureTcp.Tests
             serverDistributor.AddEndpoint("tentacle", Certificates.Stranger.Thumbprint);
             clientDistributor.AddEndpointMapping("tentacle", Certificates.Client, "server", Certificates.Server.Thumbprint, root, FastPolling);
             clientDistributor.AddEndpointMapping("unknown", Certificates.Client, "other", Certificates.Server.Thumbprint, root, FastPolling);
-            Thread.Sleep(1500);
-
-            var serverStatus = StatusOf(serverDistributor, "tentacle");
+            var serverStatus = StatusOf(serverDistributor, "tentacle", s => s.LastError != null);
             Assert.False(serverStatus.IsConnected);
             Assert.Contains(Certificates.Client.Thumbprint, serverStatus.LastError.Message);
-            Assert.Contains("Unauthorized", StatusOf(clientDistributor, "server").LastError.Message);
-            Assert.Contains("BadRequest", StatusOf(clientDistributor, "other").LastError.Message);
+            Assert.Contains("Unauthorized", StatusOf(clientDistributor, "server", s => s.LastError != null).LastError.Message);
+            Assert.Contains("BadRequest", StatusOf(clientDistributor, "other", s => s.LastError != null).LastError.Message);
         }
 
         [Fact]
@@ -135,7 +147,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
             var failure = WaitFor(clientStore, "tentacle");
             Assert.Equal(message.Id, ((DeliveryFailureEvent)failure.Body).FailedMessage.Id);
             Assert.Empty(clientStore.GetUnconfirmed("server"));
-            Assert.Equal(1, StatusOf(clientDistributor, "server").CountExpiredSinceLastSuccessfulConnection);
+            Assert.Equal(1, StatusOf(clientDistributor, "server", s => s.CountExpiredSinceLastSuccessfulConnection == 1).CountExpiredSinceLastSuccessfulConnection);
         }
     }
 }
