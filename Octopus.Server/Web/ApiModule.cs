@@ -54,8 +54,8 @@ namespace Octopus.Server.Web
             context.ModelBinderLocator = ModelBinderLocator;
             context.Response = Response;
             context.ViewFactory = ViewFactory;
+            var previous = Thread.CurrentPrincipal;
             Thread.CurrentPrincipal = Context.CurrentUser as IPrincipal ?? new GenericPrincipal(new GenericIdentity(""), new string[0]);
-
             try
             {
                 return (Response)responderType.GetMethod("Respond").Invoke(responder, new object[] { descriptor, Context });
@@ -64,6 +64,10 @@ namespace Octopus.Server.Web
             {
                 ExceptionDispatchInfo.Capture(error.InnerException).Throw();
                 throw;
+            }
+            finally
+            {
+                Thread.CurrentPrincipal = previous;
             }
         }
     }
