@@ -99,6 +99,15 @@ namespace Octopus.Platform.Web.Tests
             return new Result(context.Response, Encoding.UTF8.GetString(contents.ToArray()));
         }
 
+        /// <summary>
+        /// Waits until every index has caught up with the documents stored.
+        /// </summary>
+        public void WaitForIndexing()
+        {
+            while (Store.DatabaseCommands.GetStatistics().StaleIndexes.Length != 0)
+                System.Threading.Thread.Sleep(100);
+        }
+
         public void Dispose()
         {
             container.Dispose();

@@ -34,6 +34,7 @@ namespace Octopus.Platform.Web.Tests
                 Assert.Equal(HttpStatusCode.NotModified, notModified.Status);
                 Assert.Equal(HttpStatusCode.NotFound, api.Send("GET", "/api/environments/environments-404", apiKey: api.AdminKey).Status);
 
+                api.WaitForIndexing();
                 var page = api.Send("GET", "/api/environments?skip=2", apiKey: api.AdminKey).Json;
                 Assert.Equal(3, (int)page["TotalResults"]);
                 Assert.Equal(2, (int)page["ItemsPerPage"]);

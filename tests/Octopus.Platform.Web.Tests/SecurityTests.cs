@@ -38,6 +38,7 @@ namespace Octopus.Platform.Web.Tests
                 var two = new Interruption { Title = "two", ProjectId = "projects-2", EnvironmentId = "environments-1" };
                 api.Store.Save(one, two);
                 var restricted = api.AddUser("restricted", Permission.InterruptionViewSubmit, "projects-1");
+                api.WaitForIndexing();
 
                 var seen = api.Send("GET", "/api/interruptions", apiKey: restricted).Json["Items"];
                 Assert.Equal(new[] { "one" }, seen.Select(i => (string)i["Title"]));
