@@ -68,7 +68,7 @@ namespace Octopus.Tools.OctopusConfiguration.SetupWizard
             if (!File.Exists(file)) File.WriteAllText(file, "<?xml version='1.0' encoding='UTF-8' ?><octopus-settings></octopus-settings>");
             var store = new XmlFileKeyValueStore(file);
 
-            var home = new HomeConfiguration(ApplicationName.Octopus, store);
+            var home = new HomeConfiguration(ApplicationName.OctopusServer, store);
             home.HomeDirectory = model.HomeDirectory;
 
             var storage = new OctopusServerStorageConfiguration(store, home);
@@ -112,7 +112,7 @@ namespace Octopus.Tools.OctopusConfiguration.SetupWizard
 
             // instance needs to be saved after attempting to install;
             // otherwise, if we try unistalling instance, the instance config will be missing and SC service deletion will err
-            instanceStore.SaveInstance(new ApplicationInstanceRecord(model.InstanceName, ApplicationName.Octopus, file));
+            instanceStore.SaveInstance(new ApplicationInstanceRecord(model.InstanceName, ApplicationName.OctopusServer, file));
 
             log("Starting the Windows service...");
             serviceDirector.StartNewService();
@@ -139,7 +139,7 @@ namespace Octopus.Tools.OctopusConfiguration.SetupWizard
 
         void RollbackInstallation(OctopusSetupWizardModel model, Action<string> log)
         {
-            var appInstance = instanceStore.GetInstance(ApplicationName.Octopus, model.InstanceName);
+            var appInstance = instanceStore.GetInstance(ApplicationName.OctopusServer, model.InstanceName);
             if (appInstance != null)
             {
                 log("Unregister instance...");
