@@ -2,12 +2,10 @@ namespace Octopus.Shared.Configuration
 {
     public class HomeConfiguration
     {
-        readonly ApplicationName application;
         readonly IKeyValueStore settings;
 
         public HomeConfiguration(ApplicationName application, IKeyValueStore settings)
         {
-            this.application = application;
             this.settings = settings;
         }
 
@@ -22,12 +20,10 @@ namespace Octopus.Shared.Configuration
     {
         const int DefaultServicesPort = 10943;
         readonly IKeyValueStore settings;
-        readonly HomeConfiguration home;
 
         public CommunicationsConfiguration(IKeyValueStore settings, HomeConfiguration home)
         {
             this.settings = settings;
-            this.home = home;
         }
 
         /// <summary>

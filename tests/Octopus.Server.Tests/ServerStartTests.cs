@@ -66,10 +66,15 @@ namespace Octopus.Server.Tests
                     session.SaveChanges();
                 }
                 // The store is closed only once its indexes have caught up, as the server would leave it.
-                while (store.DatabaseCommands.GetStatistics().StaleIndexes.Length != 0)
-                    Thread.Sleep(100);
+                WaitForIndexing(store);
             }
             settings.Save();
+        }
+
+        public static void WaitForIndexing(Raven.Client.IDocumentStore store)
+        {
+            while (store.DatabaseCommands.GetStatistics().StaleIndexes.Length != 0)
+                Thread.Sleep(100);
         }
 
         public void Dispose()

@@ -106,7 +106,7 @@ namespace Octopus.Server.Tests
                 Assert.Equal(HttpStatusCode.OK, Send("GET", url + "/" + id, null, key, out json, out headers));
                 Assert.Equal(HttpStatusCode.NotModified, Send("GET", url + "/" + id, null, key, out json, out headers, headers["ETag"]));
                 Assert.Equal(HttpStatusCode.OK, Send("PUT", url + "/" + id, new { Name = "Staging" }, key, out json));
-                while (host.DocumentStore.DatabaseCommands.GetStatistics().StaleIndexes.Length != 0) Thread.Sleep(100);
+                TestInstance.WaitForIndexing(host.DocumentStore);
                 Assert.Equal(HttpStatusCode.OK, Send("GET", url, null, key, out json));
                 Assert.Equal("Staging", (string)json["Items"][0]["Name"]);
                 Assert.Equal(1, (int)json["TotalResults"]);
