@@ -48,3 +48,17 @@ namespace Octopus.Platform.Diagnostics
         }
     }
 }
+
+namespace Octopus.Platform.Diagnostics
+{
+    /// <summary>
+    /// A log that drops everything written to it.
+    /// </summary>
+    public class NullLog : ILog
+    {
+        public void Verbose(string message) { }
+        public void VerboseFormat(string format, params object[] args) { }
+        public void WarnFormat(string format, params object[] args) { }
+        public void Error(Exception error) { }
+    }
+}

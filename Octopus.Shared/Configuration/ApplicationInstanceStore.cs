@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Win32;
 
 namespace Octopus.Shared.Configuration
@@ -26,6 +28,7 @@ namespace Octopus.Shared.Configuration
     public interface IApplicationInstanceStore
     {
         ApplicationInstanceRecord GetInstance(ApplicationName name, string instanceName);
+        IList<ApplicationInstanceRecord> ListInstances(ApplicationName name);
         void SaveInstance(ApplicationInstanceRecord instanceRecord);
         void DeleteInstance(ApplicationInstanceRecord instanceRecord);
     }
@@ -45,6 +48,15 @@ namespace Octopus.Shared.Configuration
             {
                 var path = key == null ? null : key.GetValue(ConfigurationFilePathValue) as string;
                 return path == null ? null : new ApplicationInstanceRecord(instanceName, name, path);
+            }
+        }
+
+        public IList<ApplicationInstanceRecord> ListInstances(ApplicationName name)
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey(KeyName + @"\" + name))
+            {
+                if (key == null) return new List<ApplicationInstanceRecord>();
+                return key.GetSubKeyNames().Select(instanceName => GetInstance(name, instanceName)).Where(i => i != null).ToList();
             }
         }
 

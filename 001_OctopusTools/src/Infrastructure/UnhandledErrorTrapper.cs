@@ -7,7 +7,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Octopus.Shared.Diagnostics;
+using Octopus.Platform.Diagnostics;
 using Octopus.Shared.Util;
 using Octopus.Tools.Shared.Dialogs;
 
@@ -15,7 +15,7 @@ namespace Octopus.Tools.Infrastructure
 {
     public static class UnhandledErrorTrapper
     {
-        static readonly ILog Log = Octopus.Shared.Diagnostics.Log.Octopus();
+        static readonly ILog Log = Octopus.Platform.Diagnostics.Log.Octopus();
 
         public static void Initialize()
         {

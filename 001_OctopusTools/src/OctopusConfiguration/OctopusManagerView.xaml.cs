@@ -16,7 +16,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Octopus.Shared;
 using Octopus.Shared.Configuration;
-using Octopus.Shared.Diagnostics;
+using Octopus.Platform.Diagnostics;
 using Octopus.Tools.OctopusConfiguration.ExportWizard;
 using Octopus.Tools.OctopusConfiguration.ImportWizard;
 using Octopus.Tools.OctopusConfiguration.SetupWizard;

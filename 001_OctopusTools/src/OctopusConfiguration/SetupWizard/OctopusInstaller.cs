@@ -10,7 +10,6 @@ using Octopus.Shared.Configuration;
 using Octopus.Shared.Startup;
 using Octopus.Tools.Shared;
 using Octopus.Tools.Shared.Controls;
-using Octopus.Tools.Shared.NetworkConfiguration.SetupWizard;
 
 namespace Octopus.Tools.OctopusConfiguration.SetupWizard
 {
@@ -196,7 +195,7 @@ namespace Octopus.Tools.OctopusConfiguration.SetupWizard
 
         static string GetPathToOctopusExecutable()
         {
-            const string relativePath = @"..\Server\Octopus.Server.exe";
+            var relativePath = Path.Combine("..", "Server", "Octopus.Server.exe");
 
             var path = Assembly.GetExecutingAssembly().FullLocalPath();
             path = Path.GetDirectoryName(path);

@@ -7,7 +7,6 @@ using System;
 using System.IO;
 using System.Windows;
 using Octopus.Tools.Shared.Shell;
-using Octopus.Tools.Shared.Text;
 using Octopus.Tools.Util;
 using Brush = System.Windows.Media.Brush;
 using Color = System.Windows.Media.Color;

@@ -5,7 +5,6 @@
 using System;
 using System.Windows;
 using Octopus.Tools.Shared.Shell;
-using Octopus.Tools.Shared.Text;
 using Octopus.Tools.Util;
 
 namespace Octopus.Tools.OctopusConfiguration.SetupWizard.Views
