@@ -1,6 +1,8 @@
 // Stand-in for sc.exe on a machine without Windows services: create, config, delete, start, stop and
 // query, answering in sc.exe's words and exit codes. A service's program (its binpath) is started
-// with Mono in the background; its output goes to a log file in the temporary folder.
+// with Mono in the background; its output goes to a log file in the temporary folder. As a Windows
+// service reports RUNNING once it has started, the service is START_PENDING until its program has
+// written that it is running (a line with "running" in it).
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -9,7 +11,7 @@ using Microsoft.Win32;
 
 static class Program
 {
-    const int ServiceDoesNotExist = 1060, ServiceExists = 1073, NotRunning = 1062, AlreadyRunning = 1056;
+    const int ServiceDoesNotExist = 1060, ServiceExists = 1073, NotRunning = 1062, AlreadyRunning = 1056, CannotAcceptControl = 1061;
 
     static int Main(string[] args)
     {
@@ -32,6 +34,7 @@ static class Program
             }
             if (key == null) return Fail(command, ServiceDoesNotExist, "The specified service does not exist as an installed service.");
             var running = IsRunning(key);
+            var state = !running ? "STOPPED" : HasStarted(name) ? "RUNNING" : "START_PENDING";
             switch (command)
             {
                 case "config":
@@ -50,10 +53,11 @@ static class Program
                     return Query(name, "START_PENDING");
                 case "stop":
                     if (!running) return Fail(command, NotRunning, "The service has not been started.");
+                    if (state != "RUNNING") return Fail(command, CannotAcceptControl, "The service cannot accept control messages at this time.");
                     Stop(key);
                     return Query(name, "STOPPED");
                 case "query":
-                    return Query(name, running ? "RUNNING" : "STOPPED");
+                    return Query(name, state);
             }
         }
         Console.WriteLine("[SC] Unknown command: " + command);
@@ -107,15 +111,26 @@ static class Program
         return text.Substring(text.LastIndexOf(')') + 2, 1) != "Z";
     }
 
+    static string LogFile(string name)
+    {
+        return Path.Combine(Path.GetTempPath(), "sc-" + name + ".log");
+    }
+
+    static bool HasStarted(string name)
+    {
+        return File.Exists(LogFile(name)) && File.ReadAllText(LogFile(name)).IndexOf("running", StringComparison.OrdinalIgnoreCase) >= 0;
+    }
+
     static void Start(RegistryKey key, string name)
     {
+        File.Delete(LogFile(name));
         var shell = new ProcessStartInfo("/bin/sh", "-c \"eval exec mono \\\"$SERVICE_COMMAND\\\" > \\\"$SERVICE_LOG\\\" 2>&1 < /dev/null & echo $!\"")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true
         };
         shell.EnvironmentVariables["SERVICE_COMMAND"] = (string)key.GetValue("ImagePath");
-        shell.EnvironmentVariables["SERVICE_LOG"] = Path.Combine(Path.GetTempPath(), "sc-" + name + ".log");
+        shell.EnvironmentVariables["SERVICE_LOG"] = LogFile(name);
         using (var process = Process.Start(shell))
         {
             key.SetValue("ProcessId", process.StandardOutput.ReadLine().Trim());
