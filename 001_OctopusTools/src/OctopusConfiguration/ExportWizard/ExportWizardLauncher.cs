@@ -26,6 +26,11 @@ namespace Octopus.Tools.OctopusConfiguration.ExportWizard
             return WizardWindow.ShowDialog(owner, "Export data", log =>
             {
                 var destination = TabView.TextOf(folder);
+                if (!Path.IsPathRooted(destination))
+                {
+                    log.Verbose("Error: please choose the folder to export into.");
+                    return false;
+                }
                 InstanceData.WithServiceStopped(log, () =>
                 {
                     log.Verbose("Copying the documents to " + destination + "...");

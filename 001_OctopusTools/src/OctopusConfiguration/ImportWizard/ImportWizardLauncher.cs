@@ -29,6 +29,7 @@ namespace Octopus.Tools.OctopusConfiguration.ImportWizard
             var result = WizardWindow.ShowDialog(owner, fromVersion26 ? "Import data from Octopus 2.6" : "Import data", log =>
             {
                 var source = TabView.TextOf(folder);
+                if (!InstanceData.HoldsExport(source, log)) return false;
                 var exported = new XmlFileKeyValueStore(Path.Combine(source, InstanceData.SettingsFile));
                 InstanceData.WithServiceStopped(log, () =>
                 {

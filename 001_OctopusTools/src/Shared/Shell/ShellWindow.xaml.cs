@@ -12,6 +12,11 @@ namespace Octopus.Tools.Shared.Shell
             InitializeComponent();
             DataContext = instanceSelection;
             content.Content = view;
+            // Only a listed instance is chosen here; the default one, not installed yet, is not listed.
+            instanceSelector.SelectionChanged += (sender, e) =>
+            {
+                if (instanceSelector.SelectedValue != null) instanceSelection.SelectedInstance = (string)instanceSelector.SelectedValue;
+            };
         }
     }
 }
