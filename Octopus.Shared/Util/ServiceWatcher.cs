@@ -15,7 +15,7 @@ namespace Octopus.Shared.Util
     public class ServiceWatcher : IDisposable, INotifyPropertyChanged
     {
         // The installer registers one service for the server, under this name.
-        const string ServiceName = "Octopus";
+        public const string ServiceName = "Octopus";
         readonly string instanceName;
         readonly string executablePath;
         readonly ServiceDirector director = new ServiceDirector { ServiceDisplayName = ServiceName };

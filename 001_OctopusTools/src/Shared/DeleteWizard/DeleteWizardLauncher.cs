@@ -24,12 +24,12 @@ namespace Octopus.Tools.Shared.DeleteWizard
         {
             return WizardWindow.ShowDialog(owner, "Delete instance", log =>
             {
-                var service = new ServiceDirector { ServiceDisplayName = "Octopus" };
+                var service = new ServiceDirector { ServiceDisplayName = ServiceWatcher.ServiceName };
                 if (service.GetService() != null)
                 {
                     log.Verbose("Removing the Octopus service...");
                     service.StopOldService();
-                    if (!new CommandLineRunner().Execute(new[] { new CommandLineInvocation("sc.exe", "delete Octopus") }, log)) return false;
+                    if (!new CommandLineRunner().Execute(new[] { new CommandLineInvocation("sc.exe", "delete " + ServiceWatcher.ServiceName) }, log)) return false;
                 }
                 var record = instanceStore.GetInstance(application, instanceName);
                 if (record != null) instanceStore.DeleteInstance(record);
