@@ -8,6 +8,7 @@ using Octopus.Platform.Documents.Persistence;
 using Raven.Client;
 using Raven.Client.Document;
 using Raven.Client.Embedded;
+using Raven.Client.Listeners;
 using Raven.Client.UniqueConstraints;
 using Octopus.Shared.Configuration;
 
@@ -30,7 +31,7 @@ namespace Octopus.Server
         }
 
         /// <summary>
-        /// The conventions, unique constraints and initializers every store of the server has.
+        /// The conventions, unique constraints, last-modified records and initializers every store of the server has.
         /// </summary>
         public static EmbeddableDocumentStore Initialize(EmbeddableDocumentStore store)
         {
@@ -38,6 +39,9 @@ namespace Octopus.Server
             // Environments are known by the group "environments" ("environments-1"), as the rules name them.
             store.Conventions.FindTypeTagName = type => type == typeof(DeploymentEnvironment) ? "Environments" : DocumentConvention.DefaultTypeTagName(type);
             store.RegisterListener(new UniqueConstraintsStoreListener());
+            var lastModified = new LastModifiedListener();
+            store.RegisterListener((IDocumentStoreListener)lastModified);
+            store.RegisterListener((IDocumentConversionListener)lastModified);
             store.Configuration.Catalog.Catalogs.Add(new AssemblyCatalog(typeof(UniqueConstraintsPutTrigger).Assembly));
             store.Initialize();
 

@@ -9,6 +9,7 @@ using Mono.Unix.Native;
 using System.Security.Cryptography.X509Certificates;
 using Octopus.Platform.Documents.Model.Certificates;
 using Octopus.Platform.Documents.Model.Environments;
+using Octopus.Platform.Documents.Model.Users;
 using Octopus.Platform.Documents.Persistence.Indexes;
 using Octopus.Platform.Security.MasterKey;
 using Nancy.Hosting.Self;
@@ -136,7 +137,8 @@ namespace Octopus.Server
             Console.WriteLine("Listening for Secure TCP clients on port " + communications.ServicesPort + " with certificate " + CertificateThumbprint);
 
             var webPortal = new WebPortalConfiguration(settings);
-            container = WebHost.CreateContainer(DocumentStore, encryption, new DistributionStatus(distributor), webPortal.GuestLoginEnabled);
+            if (webPortal.GuestLoginEnabled) EnsureGuestUser();
+            container = WebHost.CreateContainer(DocumentStore, encryption, new DistributionStatus(distributor), webPortal);
             var prefixes = webPortal.ListenPrefixes.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(p => new Uri(p.Trim())).ToArray();
             webHost = new NancyHost(new OctopusBootstrapper(container), new HostConfiguration { RewriteLocalhost = false, UrlReservations = new UrlReservations { CreateAutomatically = false } }, prefixes);
             webHost.Start();
@@ -144,6 +146,19 @@ namespace Octopus.Server
 
             deleteTasks = new Timer(RunDeleteTasks, null, TimeSpan.Zero, TimeSpan.FromSeconds(5));
             return this;
+        }
+
+        /// <summary>
+        /// The user that requests without a key run as while guest login is enabled.
+        /// </summary>
+        void EnsureGuestUser()
+        {
+            using (var session = DocumentStore.OpenSession())
+            {
+                if (session.Load<User>(Authenticator.GuestUserId) != null) return;
+                session.Store(new User { Username = "guest", DisplayName = "Guest", IsActive = true, IdentificationToken = Guid.NewGuid() }, Authenticator.GuestUserId);
+                session.SaveChanges();
+            }
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using Octopus.Platform.Documents.Model.Users;
 using Octopus.Platform.Security.Permissions;
 using Octopus.Platform.Web;
 using Octopus.Platform.Web.Api;
+using Octopus.Shared.Configuration;
 using Raven.Client;
 
 namespace Octopus.Server.Web
@@ -42,19 +43,23 @@ namespace Octopus.Server.Web
         public class RegisterResponder : CustomActionResponder<RegisterResponder>
         {
             readonly IDocumentSession session;
+            readonly WebPortalConfiguration webPortal;
 
-            public RegisterResponder(IDocumentSession session)
+            public RegisterResponder(IDocumentSession session, WebPortalConfiguration webPortal)
             {
                 this.session = session;
+                this.webPortal = webPortal;
             }
 
             protected override Response Execute()
             {
+                // With Active Directory authentication the directory checks the password: a user name is enough.
+                var usesPasswords = webPortal.AuthenticationMode == AuthenticationMode.UsernamePassword;
                 var command = Bind<RegisterCommand>();
-                if (command == null || string.IsNullOrWhiteSpace(command.Username) || string.IsNullOrWhiteSpace(command.Password))
-                    return ErrorResponse.BadRequest("A username and a password are required.");
+                if (command == null || string.IsNullOrWhiteSpace(command.Username) || (usesPasswords && string.IsNullOrWhiteSpace(command.Password)))
+                    return ErrorResponse.BadRequest(usesPasswords ? "A username and a password are required." : "A username is required.");
 
-                var isFirstUser = !session.Query<User>().Customize(q => q.WaitForNonStaleResultsAsOfNow(TimeSpan.FromSeconds(30))).Any();
+                var isFirstUser = !session.Query<User>().Customize(q => q.WaitForNonStaleResultsAsOfNow(TimeSpan.FromSeconds(30))).Any(u => u.Id != Authenticator.GuestUserId);
                 if (!isFirstUser && (OctopusPrincipal == null || !OctopusPrincipal.IsOctopusAdministrator()))
                     return ErrorResponse.Unauthorized("Only an administrator can register users once the first user exists.");
 
@@ -66,7 +71,7 @@ namespace Octopus.Server.Web
                     IsActive = command.IsActive,
                     IdentificationToken = Guid.NewGuid()
                 };
-                user.SetPassword(command.Password);
+                if (usesPasswords) user.SetPassword(command.Password);
                 session.Store(user);
 
                 if (isFirstUser)

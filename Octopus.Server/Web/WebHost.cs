@@ -8,6 +8,7 @@ using Octopus.Platform.Security.MasterKey;
 using Octopus.Platform.Web;
 using Octopus.Platform.Web.Api;
 using Octopus.Platform.Web.Security;
+using Octopus.Shared.Configuration;
 using Pipefish.Transport;
 using Raven.Client;
 
@@ -15,22 +16,23 @@ namespace Octopus.Server.Web
 {
     /// <summary>
     /// The container the API's requests are served from: the document store with a session per
-    /// request, the mapper, the event store, the master key encryption, the principal cache, and
-    /// every ApiDefinition of the loaded assemblies.
+    /// request, the mapper, the event store, the master key encryption, the web portal's settings,
+    /// the principal cache, and every ApiDefinition of the loaded assemblies.
     /// </summary>
     public static class WebHost
     {
-        public static IContainer CreateContainer(IDocumentStore store, IMasterKeyEncryption encryption, IDistributionStatus distributionStatus, bool guestLoginEnabled)
+        public static IContainer CreateContainer(IDocumentStore store, IMasterKeyEncryption encryption, IDistributionStatus distributionStatus, WebPortalConfiguration webPortal)
         {
             var builder = new ContainerBuilder();
             builder.RegisterInstance(store).As<IDocumentStore>().ExternallyOwned();
             builder.Register(c => c.Resolve<IDocumentStore>().OpenSession()).As<IDocumentSession>().InstancePerLifetimeScope();
             builder.RegisterInstance(encryption).As<IMasterKeyEncryption>();
             builder.RegisterInstance(distributionStatus).As<IDistributionStatus>();
+            builder.RegisterInstance(webPortal);
             builder.RegisterType<ResourceMapper>().As<IResourceMapper>().SingleInstance();
             builder.RegisterType<EventStore>().As<IEventStore>().SingleInstance();
             builder.RegisterType<PrincipalCache>().AsSelf().As<IPrincipalCache>().SingleInstance();
-            builder.Register(c => new Authenticator(c.Resolve<IDocumentSession>(), c.Resolve<PrincipalCache>(), guestLoginEnabled)).InstancePerLifetimeScope();
+            builder.Register(c => new Authenticator(c.Resolve<IDocumentSession>(), c.Resolve<PrincipalCache>(), webPortal.GuestLoginEnabled)).InstancePerLifetimeScope();
 
             var web = typeof(ApiDefinition).Assembly.GetName().Name;
             var assemblies = AppDomain.CurrentDomain.GetAssemblies()

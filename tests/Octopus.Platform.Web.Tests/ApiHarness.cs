@@ -16,6 +16,7 @@ using Octopus.Platform.Security.Permissions;
 using Octopus.Platform.Web.Api;
 using Octopus.Platform.Web.Security;
 using Octopus.Server.Web;
+using Octopus.Shared.Configuration;
 using Pipefish.Transport;
 using Pipefish.Transport.SecureTcp.MessageExchange.Server;
 using Raven.Client;
@@ -43,6 +44,8 @@ namespace Octopus.Platform.Web.Tests
             Post["/api/environments/open"] = Create<DeploymentEnvironment, EnvironmentResource>().AllowEveryone();
             Get["/api/interruptions"] = Index<InterruptionsIndex, Octopus.Platform.Documents.Model.ServerTasks.Interruption, InterruptionResource>().WithLinkTemplate("~/api/interruptions{?skip}").RequireScopedPermission(Permission.InterruptionViewSubmit);
             Get["/api/unsupported"] = NotSupported().AllowAnonymousAccess();
+            Get["/api/machines"] = Index<MachinesIndex, Machine, MachineResource>().WithLinkTemplate("~/api/machines{?skip}").RequireMachinePermission(Permission.VariableView);
+            Get["/api/users/{userId}/apikeys/{id}"] = Load<ApiKey, ApiKeyResource>().AllowEveryone().WithRule(new UserMustMatchKeyOwnerRule());
         }
     }
 
@@ -56,7 +59,8 @@ namespace Octopus.Platform.Web.Tests
 
         public ApiHarness(bool guestLoginEnabled = false)
         {
-            container = WebHost.CreateContainer(Store, Encryption, new DistributionStatus(new SecureTcpServerDistributor(new InMemoryMessageStore())), guestLoginEnabled);
+            var webPortal = new WebPortalConfiguration(new XmlFileKeyValueStore("unsaved.config")) { GuestLoginEnabled = guestLoginEnabled };
+            container = WebHost.CreateContainer(Store, Encryption, new DistributionStatus(new SecureTcpServerDistributor(new InMemoryMessageStore())), webPortal);
             var bootstrapper = new OctopusBootstrapper(container);
             bootstrapper.Initialise();
             engine = bootstrapper.GetEngine();
@@ -64,9 +68,9 @@ namespace Octopus.Platform.Web.Tests
         }
 
         /// <summary>
-        /// A user in a team of their own whose role grants the permissions, restricted to the projects given; gives back their API key.
+        /// A user in a team of their own whose role grants the permissions, restricted to the projects and environments given; gives back their API key.
         /// </summary>
-        public string AddUser(string username, Permission permission, params string[] projectIds)
+        public string AddUser(string username, Permission permission, params string[] scopeIds)
         {
             using (var session = Store.OpenSession())
             {
@@ -78,7 +82,7 @@ namespace Octopus.Platform.Web.Tests
                 var team = new Team { Name = username + "-team" };
                 team.MemberUserIds.Add(user.Id);
                 team.UserRoleIds.Add(role.Id);
-                foreach (var projectId in projectIds) team.ProjectIds.Add(projectId);
+                foreach (var id in scopeIds) (id.StartsWith("environments-") ? team.EnvironmentIds : team.ProjectIds).Add(id);
                 session.Store(team);
                 var key = Authenticator.CreateApiKey(session, user.Id, "tests");
                 session.SaveChanges();

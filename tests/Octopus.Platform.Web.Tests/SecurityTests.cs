@@ -1,5 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
 using Nancy;
+using Octopus.Platform.Documents.Model.Environments;
+using Octopus.Platform.Documents.Model.Projects;
 using Octopus.Platform.Documents.Model.ServerTasks;
 using Octopus.Platform.Documents.Model.Users;
 using Octopus.Platform.Documents.Security;
@@ -48,6 +51,37 @@ namespace Octopus.Platform.Web.Tests
         }
 
         [Fact]
+        public void MachinesAreListedOnlyInTheEnvironmentsOfARestrictedUser()
+        {
+            using (var api = new ApiHarness())
+            {
+                var web = new Machine { Name = "web" };
+                web.EnvironmentIds.Add("environments-1");
+                var database = new Machine { Name = "database" };
+                database.EnvironmentIds.Add("environments-2");
+                api.Store.Save(web, database);
+                var restricted = api.AddUser("restricted", Permission.VariableView, "environments-1");
+                api.WaitForIndexing();
+
+                Assert.Equal(new[] { "web" }, api.Send("GET", "/api/machines", apiKey: restricted).Json["Items"].Select(m => (string)m["Name"]));
+                Assert.Equal(2, api.Send("GET", "/api/machines", apiKey: api.AdminKey).Json["Items"].Count());
+            }
+        }
+
+        [Fact]
+        public void AnApiKeyLoadsOnlyUnderItsOwner()
+        {
+            using (var api = new ApiHarness())
+            {
+                api.AddUser("ann", Permission.VariableView);
+                // The administrator is users-1 with the key apikeys-1.
+                Assert.Equal(HttpStatusCode.OK, api.Send("GET", "/api/users/users-1/apikeys/apikeys-1", apiKey: api.AdminKey).Status);
+                var vetoed = api.Send("GET", "/api/users/users-2/apikeys/apikeys-1", apiKey: api.AdminKey);
+                Assert.Contains("The key is not owned by the specified user.", vetoed.Body);
+            }
+        }
+
+        [Fact]
         public void ThePrincipalAnswersTeamAndPermissionQuestions()
         {
             var team = new Team { Name = "Devs" }.WithId("teams-1");
@@ -70,6 +104,10 @@ namespace Octopus.Platform.Web.Tests
             Assert.Throws<OctopusSecurityException>(() => principal.VerifyIsOctopusAdministrator());
             var denied = Assert.Throws<OctopusSecurityException>(() => principal.VerifyAuthorizedFor(Permission.VariableEdit, "projects-1"));
             Assert.Contains("VariableEdit", denied.Message);
+
+            // A project's variables are checked against the project that owns them.
+            Assert.NotNull(VariablePermissions.StartPermissionCheck(Permission.VariableView, new Project().WithId("projects-1"), principal, new List<Machine>()));
+            Assert.Throws<OctopusSecurityException>(() => VariablePermissions.StartPermissionCheck(Permission.VariableView, new Project().WithId("projects-2"), principal, new List<Machine>()));
         }
     }
 }

@@ -12,6 +12,7 @@ using Octopus.Client.Model;
 using Octopus.Platform.Documents.Model.Users;
 using Octopus.Platform.Security.Permissions;
 using Octopus.Server.Web;
+using Octopus.Shared.Configuration;
 using Xunit;
 
 namespace Octopus.Server.Tests
@@ -78,10 +79,29 @@ namespace Octopus.Server.Tests
                 var key = ApiKeyFor(host, "admin");
                 JToken json;
                 Assert.Equal(HttpStatusCode.Unauthorized, Send("POST", instance.ListenPrefix + "api/users/register", new { Username = "ann", Password = "pw", IsActive = true }, null, out json));
+                Assert.Equal(HttpStatusCode.BadRequest, Send("POST", instance.ListenPrefix + "api/users/register", new { Username = "ann", IsActive = true }, key, out json));
                 Assert.Equal(HttpStatusCode.Created, Send("POST", instance.ListenPrefix + "api/users/register", new { Username = "ann", Password = "pw", IsActive = true }, key, out json));
                 var again = Assert.Throws<OctopusException>(() => new OctopusRepository(new OctopusServerEndpoint(instance.ListenPrefix, key)).Users.Register(new RegisterCommand { Username = "ANN", Password = "pw" }));
                 Assert.Equal(400, again.StatusCode);
                 Assert.True(again.Message.Contains("A user named 'ANN' already exists"), again.Message);
+            }
+        }
+
+        [Fact]
+        public void WithGuestLoginTheStartStoresTheGuestWhoMayReadWithoutAKeyButNotChange()
+        {
+            using (var instance = new TestInstance())
+            {
+                var settings = new XmlFileKeyValueStore(instance.Record.ConfigurationFilePath);
+                new WebPortalConfiguration(settings) { GuestLoginEnabled = true };
+                settings.Save();
+                using (var host = new ServerHost(instance.Record).Start())
+                {
+                    JToken json;
+                    Assert.Equal(HttpStatusCode.Created, Send("POST", instance.ListenPrefix + "api/users/register", new { Username = "admin", Password = "secret", IsActive = true }, null, out json));
+                    Assert.Equal(HttpStatusCode.OK, Send("GET", instance.ListenPrefix + "api/environments", null, null, out json));
+                    Assert.Equal(HttpStatusCode.Unauthorized, Send("POST", instance.ListenPrefix + "api/environments", new { Name = "Test" }, null, out json));
+                }
             }
         }
 
@@ -92,7 +112,7 @@ namespace Octopus.Server.Tests
             using (var host = new ServerHost(instance.Record).Start())
             {
                 var url = instance.ListenPrefix + "api/environments";
-                new OctopusRepository(new OctopusServerEndpoint(instance.ListenPrefix)).Users.Register(new RegisterCommand { Username = "admin", Password = "secret", IsActive = true });
+                var admin = new OctopusRepository(new OctopusServerEndpoint(instance.ListenPrefix)).Users.Register(new RegisterCommand { Username = "admin", Password = "secret", IsActive = true });
                 var key = ApiKeyFor(host, "admin");
                 JToken json;
                 WebHeaderCollection headers;
@@ -106,6 +126,10 @@ namespace Octopus.Server.Tests
                 Assert.Equal(HttpStatusCode.OK, Send("GET", url + "/" + id, null, key, out json, out headers));
                 Assert.Equal(HttpStatusCode.NotModified, Send("GET", url + "/" + id, null, key, out json, out headers, headers["ETag"]));
                 Assert.Equal(HttpStatusCode.OK, Send("PUT", url + "/" + id, new { Name = "Staging" }, key, out json));
+                Assert.Equal(admin.Id, (string)json["LastModifiedBy"]);
+                Assert.Equal(HttpStatusCode.OK, Send("GET", url + "/" + id, null, key, out json));
+                Assert.Equal(admin.Id, (string)json["LastModifiedBy"]);
+                Assert.True(DateTimeOffset.UtcNow - (DateTimeOffset)json["LastModifiedOn"] < TimeSpan.FromMinutes(1));
                 TestInstance.WaitForIndexing(host.DocumentStore);
                 Assert.Equal(HttpStatusCode.OK, Send("GET", url, null, key, out json));
                 Assert.Equal("Staging", (string)json["Items"][0]["Name"]);

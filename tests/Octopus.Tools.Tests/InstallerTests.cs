@@ -60,7 +60,9 @@ namespace Octopus.Tools.Tests
         public void TheInstalledInstanceRunsAsAServiceWithItsAdministratorAndTheManagerShowsAndStopsIt()
         {
             var name = "tools-" + Guid.NewGuid().ToString("N");
-            var model = new OctopusSetupWizardModel(name) { HomeDirectory = Path.Combine(Path.GetTempPath(), name), WebPort = Machine.FreePort().ToString(), AdministratorPassword = "Secret-1" };
+            // With Active Directory authentication the wizard asks for the administrator's name only.
+            var model = new OctopusSetupWizardModel(name) { HomeDirectory = Path.Combine(Path.GetTempPath(), name), WebPort = Machine.FreePort().ToString(),
+                AuthenticationMode = Octopus.Client.Model.AuthenticationMode.ActiveDirectory, AdministratorUsername = @"OCTOPUS\admin" };
             try
             {
                 Assert.True(new OctopusInstaller(new NullLog(), instanceStore).Install(model, log.Add), string.Join(Environment.NewLine, log));
@@ -71,7 +73,7 @@ namespace Octopus.Tools.Tests
                 Assert.NotEqual(0, settings.Get("Octopus.Storage.EmbeddedDatabaseListenPort", 0));
                 Assert.Equal("RUNNING", new ServiceDirector { ServiceDisplayName = "Octopus" }.GetService());
                 // Only an administrator may register users once the first one has registered.
-                var error = Assert.Throws<OctopusException>(() => new OctopusRepository(new OctopusServerEndpoint(model.GetFullListenUri())).Users.Register(new RegisterCommand { Username = "second", Password = "Secret-2" }));
+                var error = Assert.Throws<OctopusException>(() => new OctopusRepository(new OctopusServerEndpoint(model.GetFullListenUri())).Users.Register(new RegisterCommand { Username = @"OCTOPUS\second" }));
                 Assert.Equal(401, error.StatusCode);
 
                 var manager = new OctopusManagerModel();

@@ -17,7 +17,7 @@ namespace Octopus.Platform.Web.Api
         protected ResponseDescriptor(Type responderImplementationType)
         {
             this.responderImplementationType = responderImplementationType;
-            Rules = new List<IRule> { new AuthenticatedRule(), new AdministratorsOnlyRule(), new ReadOnlyGuestAccessRule() };
+            Rules = new List<IRule> { new AuthenticatedRule(), new ReadOnlyGuestAccessRule(), new AdministratorsOnlyRule() };
             if (this is IHaveRules<IPersistenceRule>)
                 Rules.Add(new ReferencedDocumentsMustExistRule());
             ResourceTypes = new List<Type>();

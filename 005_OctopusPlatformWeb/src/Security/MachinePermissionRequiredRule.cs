@@ -1,7 +1,7 @@
 /*
  * Enforces that the current user holds a given permission in at least one of a machine's
  * environments, both when machines are listed and when a single machine is loaded, mapped or
- * stored. List queries are narrowed by building an expression that ORs an "EnvironmentIds contains
+ * stored. List queries are narrowed by building an expression that ORs an "EnvironmentIds has any
  * X" test for every environment named by the user's restricted grants. Single machines are checked
  * by asking the current principal about each of the machine's environment ids. Every path reads
  * the principal from the current thread, so a security context must be established before any of
@@ -24,10 +24,10 @@ namespace Octopus.Platform.Web.Security
     public class MachinePermissionRequiredRule : PersistenceRule<Machine, MachineResource>, ILoadRule, IQueryRule
     {
         /// <summary>
-        /// Resolved once per type: the two-argument Enumerable.Contains closed over string, so the
-        /// filter can be built as an expression tree instead of a compiled delegate.
+        /// Resolved once per type: Enumerable.Any with a predicate, closed over string, so the
+        /// filter can be built as an expression tree that the store's query provider translates.
         /// </summary>
-        static readonly MethodInfo ContainsMethod = typeof(Enumerable).GetMethods(BindingFlags.Public | BindingFlags.Static).Single(m => m.Name == "Contains" && m.GetParameters().Length == 2).MakeGenericMethod(typeof(string));
+        static readonly MethodInfo AnyMethod = typeof(Enumerable).GetMethods(BindingFlags.Public | BindingFlags.Static).Single(m => m.Name == "Any" && m.GetParameters().Length == 2).MakeGenericMethod(typeof(string));
         static readonly PropertyInfo MachineEnvironmentsProperty = typeof(Machine).GetProperty("EnvironmentIds");
         /// <summary>
         /// The one permission this rule instance demands for every machine it sees.
@@ -65,8 +65,8 @@ namespace Octopus.Platform.Web.Security
         IQueryable<Machine> CustomizeMachines(IQueryable<Machine> query, IEnumerable<RestrictedGrant> restrictions)
         {
             // Gathers environment ids from every restricted grant; duplicates are kept, which
-            // repeats an Or clause but does not change the result.
-            var environmentIds = restrictions.SelectMany(r => r.For("environments")).ToList();
+            // repeats an OrElse clause but does not change the result.
+            var environmentIds = restrictions.SelectMany(r => r.For("environment")).ToList();
 
             // An empty list leaves the query unfiltered, so every machine is returned.
             if (environmentIds.Count == 0)
@@ -79,20 +79,19 @@ namespace Octopus.Platform.Web.Security
 
             foreach (var environmentId in environmentIds)
             {
-                // machine => machine.EnvironmentIds.Contains(environmentId)
+                // machine => machine.EnvironmentIds.Any(e => e == environmentId)
+                var environment = Expression.Parameter(typeof(string));
                 var hasEnvironment = Expression.Call(
-                    ContainsMethod, 
-                    Expression.Convert(
-                        Expression.Property(parameter, MachineEnvironmentsProperty),
-                        typeof(IEnumerable<string>)),
-                    Expression.Constant(environmentId));
+                    AnyMethod, 
+                    Expression.Property(parameter, MachineEnvironmentsProperty),
+                    Expression.Lambda<Func<string, bool>>(Expression.Equal(environment, Expression.Constant(environmentId)), environment));
 
                 conditions.Add(hasEnvironment);
             }
 
-            // Joins the tests with Expression.Or, which does not short-circuit; ids A and B give
-            // contains(A) | contains(B), so a machine in either environment matches.
-            var condition = conditions.Aggregate(Expression.Or);
+            // Joins the tests with Expression.OrElse; ids A and B give
+            // any(A) || any(B), so a machine in either environment matches.
+            var condition = conditions.Aggregate(Expression.OrElse);
             var where = Expression.Lambda<Func<Machine, bool>>(
                 condition,
                  parameter);

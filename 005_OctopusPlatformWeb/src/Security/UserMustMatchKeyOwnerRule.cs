@@ -25,7 +25,7 @@ namespace Octopus.Platform.Web.Security
 
         public void Loaded(object model, object resource, ISpecialRuleContext context)
         {
-            var key = (ApiKey) resource;
+            var key = (ApiKey) model;
             Check(context, key);
         }
 

@@ -5,7 +5,7 @@ using Octopus.Platform.Variables;
 
 namespace Octopus.Platform.Documents.Model.Projects
 {
-    public class Project : IDocument, IHaveSlug, IContributeVariables
+    public class Project : IDocument, IHaveSlug, IContributeVariables, IHaveVariables
     {
         public Project()
         {
@@ -82,7 +82,7 @@ namespace Octopus.Platform.Documents.Model.Projects
         }
     }
 
-    public class LibraryVariableSet : IDocument
+    public class LibraryVariableSet : IDocument, IHaveVariables
     {
         public string Id { get; protected set; }
         public string Name { get; set; }
