@@ -120,6 +120,7 @@ namespace Octopus.Platform.Deployment.Server.Tests
                 Assert.Equal(scenario.Task.Id, variables.Value(SpecialVariables.Task.Id));
                 Assert.Equal("1.1", variables.Value(SpecialVariables.Release.Number));
                 Assert.Equal(scenario.Web.Id + "," + scenario.Db.Id, variables.Value(SpecialVariables.Deployment.Machines));
+                Assert.Empty(variables.Named(SpecialVariables.Deployment.SpecificMachines));
                 Assert.Equal(scenario.Web.Id + "," + scenario.Db.Id, variables.Value(SpecialVariables.Environment.MachinesInRole("web")));
                 Assert.Equal(scenario.Db.Id, variables.Value(SpecialVariables.Environment.MachinesInRole("db")));
                 Assert.Equal(scenario.Db.Id, variables.Named(SpecialVariables.Machine.Name).Single(v => v.CleartextValue == "db01").Scope[ScopeField.Machine].Single());
@@ -173,6 +174,7 @@ namespace Octopus.Platform.Deployment.Server.Tests
             {
                 scenario.Deployment.ProjectId = scenario.Project.Id;
                 scenario.Deployment.EnvironmentId = scenario.Environment.Id;
+                scenario.Deployment.SpecificMachineIds.Add(scenario.Db.Id);
                 var set = new VariableSet { Variables = scenario.CreateManifestVariables(RetentionPeriod.KeepForever()) };
                 var manifest = new DeploymentManifest(scenario.Deployment, scenario.Process, set, scenario.Encryption);
 
@@ -182,6 +184,7 @@ namespace Octopus.Platform.Deployment.Server.Tests
                 Assert.Equal("False", onDb.Get(SpecialVariables.Action.Package.SkipIfAlreadyInstalled));
                 Assert.Equal("test", onDb.Get("Conn"));
                 Assert.Equal("80", onDb.Get("Port"));
+                Assert.Equal(new[] { scenario.Db.Id }, onDb.GetMachinesInActionTargetRoles());
                 Assert.Null(manifest.GetVariableDefinitions(scenario.Action, scenario.Web).Get("Port"));
                 Assert.Equal("s3cret-value", onDb.Get("Password"));
                 Assert.Equal("password: ********", MaskingContext.Permanent.Mask("password: s3cret-value"));

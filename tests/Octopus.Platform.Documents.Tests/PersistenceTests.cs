@@ -6,11 +6,13 @@ using Octopus.Platform.Documents.Model.Dashboards;
 using Octopus.Platform.Documents.Model.Environments;
 using Octopus.Platform.Documents.Model.NuGet;
 using Octopus.Platform.Documents.Model.Projects;
+using Octopus.Platform.Documents.Model.ServerTasks;
 using Octopus.Platform.Documents.Model.Users;
 using Octopus.Platform.Documents.Model.Variables;
 using Octopus.Platform.Documents.Persistence;
 using Octopus.Platform.Documents.Persistence.Deletion;
 using Octopus.Platform.Model;
+using Octopus.Platform.Model.BuiltInTasks;
 using Raven.Abstractions.Exceptions;
 using Raven.Client;
 using Raven.Client.UniqueConstraints;
@@ -130,6 +132,37 @@ namespace Octopus.Platform.Documents.Tests
                     Assert.Equal(new[] { "environments-2" }, changed.Steps[0].Actions[0].Environments);
                     Assert.Equal("B", session.Load<VariableSet>(variables.Id).Variables.Single().Name);
                 }
+            }
+        }
+    }
+
+    public class DeleteTaskTests
+    {
+        [Fact]
+        public void DeletingAnEnvironmentAndAMachineRemovesTheVariablesScopedOnlyToThem()
+        {
+            using (var store = Stores.NewInMemory())
+            {
+                var variables = new VariableSet { Variables =
+                {
+                    new VariableDeclaration("OnlyHere", "1", new ScopeSpecification { { ScopeField.Environment, new ScopeValue("environments-81") } }),
+                    new VariableDeclaration("Shared", "2", new ScopeSpecification { { ScopeField.Environment, new ScopeValue(new[] { "environments-81", "environments-82" }) } }),
+                    new VariableDeclaration("OnMachine", "3", new ScopeSpecification { { ScopeField.Machine, new ScopeValue("machines-7") } }),
+                    new VariableDeclaration("Unscoped", "4")
+                } };
+                store.Save(variables);
+                foreach (var id in new[] { "environments-81", "machines-7" })
+                {
+                    // Queued as the API's background delete queues it.
+                    var task = new ServerTask(BuiltInTasks.Delete.Name, "Delete " + id, DateTimeOffset.UtcNow);
+                    task.Arguments.Add(BuiltInTasks.Delete.Arguments.DocumentId, id);
+                    store.Save(task);
+                }
+
+                Assert.Equal(2, new DeleteTaskRunner(store).RunQueued());
+
+                using (var session = store.OpenSession())
+                    Assert.Equal(new[] { "Shared", "Unscoped" }, session.Load<VariableSet>(variables.Id).Variables.Select(v => v.Name));
             }
         }
     }

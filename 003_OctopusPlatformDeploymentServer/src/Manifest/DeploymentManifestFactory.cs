@@ -52,7 +52,7 @@ namespace Octopus.Platform.Deployment.Server.Manifest
         {
             var variableCollection = new VariableCollection();
             CollectEntityContributionVariables(variableCollection, deployment, project, projectGroup, environment, release, task);
-            CollectMachines(environmentMachines, variableCollection);
+            CollectMachines(deployment, environmentMachines, variableCollection);
             CollectMachineByRoleVariables(environmentMachines, variableCollection);
             CollectWebLinkVariables(deployment, project, release, variableCollection);
             CollectMachineScopedVariables(environmentMachines, variableCollection);
@@ -67,9 +67,11 @@ namespace Octopus.Platform.Deployment.Server.Manifest
             return variableCollection;
         }
 
-        private static void CollectMachines(IEnumerable<Machine> environmentMachines, VariableCollection result)
+        private static void CollectMachines(Deployment deployment, IEnumerable<Machine> environmentMachines, VariableCollection result)
         {
             result.Add(SpecialVariables.Deployment.Machines, string.Join(",", environmentMachines.Select(x => x.Id)));
+            if (deployment.SpecificMachineIds.Any())
+                result.Add(SpecialVariables.Deployment.SpecificMachines, string.Join(",", deployment.SpecificMachineIds));
         }
 
         static void CollectHistoricalVariables(Release previousRelease, VariableCollection result)

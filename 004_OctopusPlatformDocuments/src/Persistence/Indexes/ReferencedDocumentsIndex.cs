@@ -69,8 +69,9 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             AddMap<Team>(teams => from d in teams select new Result { References = d.ProjectIds.ToArray(), DocumentId = d.Id, DocumentName = d.Name, Relationship = RelationshipIdentifier.TeamToProject });
             AddMap<Team>(teams => from d in teams select new Result { References = d.MemberUserIds.ToArray(), DocumentId = d.Id, DocumentName = d.Name, Relationship = RelationshipIdentifier.TeamToMember });
             AddMap<VariableSet>(sets => from d in sets select new Result { References = new[] { d.OwnerId }, DocumentId = d.Id, DocumentName = d.Id, Relationship = RelationshipIdentifier.VariableSetToOwner });
-            AddMap<VariableSet>(sets => from d in sets select new Result { References = d.Variables.Where(v => v.Scope.ContainsKey(ScopeField.Environment)).SelectMany(v => v.Scope[ScopeField.Environment]).ToArray(), DocumentId = d.Id, DocumentName = d.Id, Relationship = RelationshipIdentifier.VariableSetToEnvironment });
-            AddMap<VariableSet>(sets => from d in sets select new Result { References = d.Variables.Where(v => v.Scope.ContainsKey(ScopeField.Machine)).SelectMany(v => v.Scope[ScopeField.Machine]).ToArray(), DocumentId = d.Id, DocumentName = d.Id, Relationship = RelationshipIdentifier.VariableSetToMachine });
+            // Inside the index a scope that a variable lacks reads as an empty value, which refers to nothing.
+            AddMap<VariableSet>(sets => from d in sets select new Result { References = d.Variables.SelectMany(v => v.Scope[ScopeField.Environment]).ToArray(), DocumentId = d.Id, DocumentName = d.Id, Relationship = RelationshipIdentifier.VariableSetToEnvironment });
+            AddMap<VariableSet>(sets => from d in sets select new Result { References = d.Variables.SelectMany(v => v.Scope[ScopeField.Machine]).ToArray(), DocumentId = d.Id, DocumentName = d.Id, Relationship = RelationshipIdentifier.VariableSetToMachine });
             Index(r => r.References, FieldIndexing.NotAnalyzed);
             StoreAllFields(FieldStorage.Yes);
         }
