@@ -27,6 +27,9 @@ namespace Octopus.Server
             var store = new EmbeddableDocumentStore { DataDirectory = Path.Combine(home.HomeDirectory, "RavenDB") };
             store.Configuration.DefaultStorageTypeName = "munin";
             store.Configuration.Port = storage.EmbeddedDatabaseListenPort;
+            // The store opens its indexes in parallel tasks, each composing its index through MEF, whose
+            // composition engine under Mono is not safe for that: an existing store's start died ("Stack empty").
+            store.Configuration.MaxNumberOfParallelIndexTasks = 1;
             return Initialize(store);
         }
 
