@@ -30,6 +30,10 @@ namespace Octopus.Server
             // The store opens its indexes in parallel tasks, each composing its index through MEF, whose
             // composition engine under Mono is not safe for that: an existing store's start died ("Stack empty").
             store.Configuration.MaxNumberOfParallelIndexTasks = 1;
+            // Mono deletes index files that a searcher holds open, and the store reopens them by name: a searcher
+            // made while a merge ran failed "Could not find file". Made again after each write, the index writer
+            // ends its merges, and their files are gone, before the searcher is made again.
+            store.Configuration.MaxIndexWritesBeforeRecreate = 1;
             return Initialize(store);
         }
 
