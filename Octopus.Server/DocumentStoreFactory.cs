@@ -50,6 +50,7 @@ namespace Octopus.Server
             store.RegisterListener((IDocumentStoreListener)lastModified);
             store.RegisterListener((IDocumentConversionListener)lastModified);
             store.Configuration.Catalog.Catalogs.Add(new AssemblyCatalog(typeof(UniqueConstraintsPutTrigger).Assembly));
+            store.Configuration.Catalog.Catalogs.Add(new TypeCatalog(typeof(NestedBatchStorage.Installer)));
             store.Initialize();
 
             var initializers = typeof(IInitializeDocumentStore).Assembly.GetTypes()

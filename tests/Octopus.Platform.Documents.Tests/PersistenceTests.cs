@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Octopus.Platform.Documents.Model;
 using Octopus.Platform.Documents.Model.Dashboards;
 using Octopus.Platform.Documents.Model.Environments;
@@ -190,6 +192,36 @@ namespace Octopus.Platform.Documents.Tests
                     session.SaveChanges();
                 }
                 store.Save(new Feed("Private", "https://c/"));
+            }
+        }
+    }
+
+    public class StorageTests
+    {
+        [Fact]
+        public void AWriteIsKeptWhenATransactionBegunBeforeANestedBatchCommitsAfterIt()
+        {
+            using (var store = Stores.NewInMemory())
+            {
+                var storage = store.DocumentDatabase.WorkContext.TransactionalStorage;
+                var begun = new ManualResetEventSlim();
+                var go = new ManualResetEventSlim();
+                var other = Task.Run(() => storage.Batch(actions => { begun.Set(); go.Wait(); actions.General.GetNextIdentityValue("other"); }));
+                begun.Wait();
+                // As the task that touches documents with missing references runs its check.
+                storage.Batch(actions =>
+                {
+                    using (storage.DisableBatchNesting())
+                        storage.Batch(fresh => fresh.Documents.DocumentMetadataByKey("projects-1", null));
+                    actions.General.GetNextIdentityValue("outer");
+                });
+                var team = new Team { Name = "Ops" };
+                store.Save(team);
+                go.Set();
+                other.Wait();
+
+                using (var session = store.OpenSession())
+                    Assert.NotNull(session.Load<Team>(team.Id));
             }
         }
     }
