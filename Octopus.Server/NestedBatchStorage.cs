@@ -32,7 +32,8 @@ namespace Octopus.Server
 
         public IDisposable DisableBatchNesting()
         {
-            var source = storage is Raven.Storage.Managed.TransactionalStorage ? (AbstractPersistentSource)((Raven.Storage.Managed.TransactionalStorage)storage).PersistenceSource : null;
+            var managed = storage as Raven.Storage.Managed.TransactionalStorage;
+            var source = managed == null ? null : (AbstractPersistentSource)managed.PersistenceSource;
             var outer = source == null ? null : source.CurrentStates;
             var nesting = storage.DisableBatchNesting();
             return new DisposableAction(() =>
