@@ -202,7 +202,7 @@ namespace Octopus.Platform.Web
                                                            resource.MessageHtml = EventFormatter.ToHtml(ev, Nancy.Helpers.HttpUtility.HtmlEncode);
                                                            resource.Links =
                                                                LinkCollection.Self(
-                                                                   UrlTemplate.Resolve(WebRoutes.Api.Environments.Get,
+                                                                   UrlTemplate.Resolve(WebRoutes.Api.Events.Get,
                                                                                        new { id = ev.Id }));
                                                        });
 
@@ -505,7 +505,7 @@ namespace Octopus.Platform.Web
                                                     WebRoutes.Api.Tasks.Details,
                                                     new { id = task.Id })+"{?verbose}")
                                             .Add("Artifacts", UrlTemplate.Resolve(WebRoutes.Api.Artifacts.Index, new { uniqueId = task.Id }))
-                                            .Add("Interruptions", UrlTemplate.Resolve(WebRoutes.Api.Tasks.Index, new { uniqueId = task.Id }));
+                                            .Add("Interruptions", UrlTemplate.Resolve(WebRoutes.Api.Interruptions.Index, new { uniqueId = task.Id }));
                                 });
 
             Map<UserResource, User>().EnrichResource((user, resource) =>

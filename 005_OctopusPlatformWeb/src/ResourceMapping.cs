@@ -374,7 +374,7 @@ namespace Octopus.Platform.Web
                     var newList = (IEnumerable<string>) value;
                     existingList.ReplaceAll(newList);
                 }
-                else if (typeof(TProperty).IsAssignableFrom(typeof(NamedReferenceItemCollection)))
+                else if (typeof(NamedReferenceItemCollection).IsAssignableFrom(typeof(TProperty)))
                 {
                     var existingList = (NamedReferenceItemCollection)(object)getter((TSource)source);
                     if (existingList == null)

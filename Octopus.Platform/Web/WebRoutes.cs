@@ -18,6 +18,7 @@ namespace Octopus.Platform.Web.WebRoutes
         public static class DeploymentProcesses { public const string Get = Root + "/deploymentprocesses/{id}"; public const string GetTemplate = Root + "/deploymentprocesses/{id}/template"; }
         public static class Deployments { public const string Get = Root + "/deployments/{id}"; }
         public static class Environments { public const string Get = Root + "/environments/{id}"; public const string GetMachines = Root + "/environments/{id}/machines"; }
+        public static class Events { public const string Get = Root + "/events/{id}"; }
         public static class ExternalSecurityGroups { public const string Get = Root + "/externalgroups/{id}"; }
         public static class Feeds { public const string Get = Root + "/feeds/{id}"; }
         public static class Interruptions { public const string Get = Root + "/interruptions/{id}"; public const string Index = Root + "/interruptions?regarding={uniqueId}"; public const string Responsible = Root + "/interruptions/{id}/responsible"; public const string Submit = Root + "/interruptions/{id}/submit"; }

@@ -49,6 +49,16 @@ namespace Octopus.Platform.Web.Tests
             var lifecycle = new Lifecycle { Name = "Default" };
             lifecycle.Phases.Add(new Phase { Name = "Dev" });
             Assert.Equal("Dev", Mapper.ConvertTo<LifecycleResource>(lifecycle).Phases.Single().Name);
+            Assert.Equal("~/api/interruptions?regarding=servertasks-1", Mapper.ConvertTo<TaskResource>(new Octopus.Platform.Documents.Model.ServerTasks.ServerTask().WithId("servertasks-1")).Links["Interruptions"]);
+
+            var holder = new ValueHolder();
+            ResourceMapping.Create<ValueHolder, ValueHolder, object>().ModelToResource(new ValueHolder { Value = "plain" }, holder, null, false);
+            Assert.Equal("plain", holder.Value);
+        }
+
+        public class ValueHolder
+        {
+            public object Value { get; set; }
         }
     }
 
