@@ -13,6 +13,9 @@ namespace Pipefish.Transport.SecureTcp
 	{
 		private const string NewLine = "\r\n";
 
+		// A prelude is a request or status line and a few short headers; a longer one is refused.
+		private const int MaxPreludeLength = 64 * 1024;
+
 		/// <summary>
 		/// Gets the accepted protocols.
 		/// </summary>
@@ -173,6 +176,9 @@ namespace Pipefish.Transport.SecureTcp
 				byte b = (byte)i;
 
 				ms.WriteByte(b);
+
+				if (ms.Length > MaxPreludeLength)
+					break;
 
 				if (b == terminator[byteMatchCount])
 				{

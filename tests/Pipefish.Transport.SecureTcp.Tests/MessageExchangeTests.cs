@@ -111,6 +111,21 @@ namespace Pipefish.Transport.SecureTcp.Tests
         }
 
         [Fact]
+        public void AnExchangeWaitingForMessagesHoldsUpNoOtherSpace()
+        {
+            serverDistributor.AddEndpoint("tentacle", Certificates.Client.Thumbprint);
+            serverDistributor.AddEndpoint("other", Certificates.Stranger.Thumbprint);
+            var waiting = new Thread(() => serverDistributor.Dequeue("tentacle", null, 10, TimeSpan.FromSeconds(5)));
+            waiting.Start();
+            Thread.Sleep(500);
+
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            serverDistributor.Dequeue("other", null, 10, null);
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(2));
+            waiting.Join();
+        }
+
+        [Fact]
         public void PollingSequencesCanBeReadAndChanged()
         {
             var connection = clientDistributor.AddEndpointMapping("tentacle", Certificates.Client, "server", Certificates.Server.Thumbprint, root, FastPolling);

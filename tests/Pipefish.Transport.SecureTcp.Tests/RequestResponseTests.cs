@@ -75,7 +75,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
             using (var tcp = new TcpClient("localhost", root.Port))
             using (var ssl = new SslStream(tcp.GetStream(), false, (s, c, ch, e) => true))
             {
-                ssl.AuthenticateAsClient("localhost", null, SslProtocols.Tls, false);
+                ssl.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
                 var bytes = Encoding.UTF8.GetBytes(text);
                 ssl.Write(bytes, 0, bytes.Length);
                 return new StreamReader(ssl).ReadToEnd();

@@ -48,7 +48,7 @@ namespace Pipefish.Transport.SecureTcp.Client
                         {
                             Diagnostics.Log.Debug("SSL stream established; authenticating as client for TLS. Client certificate thumbprint: " +  this.clientCertificate.Thumbprint);
                             
-                            sslStream.AuthenticateAsClient(request.Uri.Host, new X509Certificate2Collection(this.clientCertificate), SslProtocols.Tls, false);
+                            sslStream.AuthenticateAsClient(request.Uri.Host, new X509Certificate2Collection(this.clientCertificate), SslProtocols.Tls12, false);
                             Diagnostics.Log.Debug("SSL stream successfully authenticated as a client");
 
                             ProtocolParser.FormatRequest(sslStream, request.Method, request.Uri, request.Headers, ProtocolParser.DefaultProtocol);

@@ -158,7 +158,7 @@ namespace Pipefish.Transport.SecureTcp.Server
 					using (SslStream ssl = new SslStream(clientStream, false, validateRemoteCertificate))
 					{
 						// Authenticate as server
-						ssl.AuthenticateAsServer(this.serverCertificate, true, SslProtocols.Tls, false);
+						ssl.AuthenticateAsServer(this.serverCertificate, true, SslProtocols.Tls12, false);
 
 						// We can now apply the appropriate protocol
 						ApplyProtocol(authorizationResult, client.Client.RemoteEndPoint, clientThumbprint, ssl);

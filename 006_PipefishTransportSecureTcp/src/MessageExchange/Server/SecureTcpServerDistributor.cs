@@ -45,7 +45,13 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Server
 				}
 				finally
 				{
-					this.expiryCheckTimer.Change(ExpiryCheckInterval, TimeoutEx.InfiniteTimeSpan);
+					try
+					{
+						this.expiryCheckTimer.Change(ExpiryCheckInterval, TimeoutEx.InfiniteTimeSpan);
+					}
+					catch (ObjectDisposedException)
+					{
+					}
 				}
 			}
 		}
@@ -94,12 +100,13 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Server
 		/// <param name="maximumWait">The maximum wait.</param>
 		public IList<Message> Dequeue(string remoteSpace, EndPoint clientEndPoint, int maximum, TimeSpan? maximumWait)
 		{
+			SecureClientQueue info;
 			lock (this.sync)
 			{
-				SecureClientQueue info = this.clientQueues[remoteSpace];
+				info = this.clientQueues[remoteSpace];
 				info.StatusMessage = string.Format("A message exchange has been initiated on the connection from {0}.", clientEndPoint);
-				return info.Buffer.Dequeue(maximum, maximumWait);
 			}
+			return info.Buffer.Dequeue(maximum, maximumWait);
 		}
 
 		public void Confirm(string remoteSpace, IList<Message> delivered, EndPoint clientEndPoint)
@@ -204,10 +211,12 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Server
 
 		public void Dispose()
 		{
-			ManualResetEvent waitHandle = new ManualResetEvent(false);
-			if (this.expiryCheckTimer.Dispose(waitHandle))
+			using (ManualResetEvent waitHandle = new ManualResetEvent(false))
 			{
-				waitHandle.WaitOne();
+				if (this.expiryCheckTimer.Dispose(waitHandle))
+				{
+					waitHandle.WaitOne();
+				}
 			}
 		}
 	}

@@ -67,7 +67,7 @@ namespace Pipefish.Transport.SecureTcp.Streaming.Server
 			{
 				// Use a stream writer so UTF8
 				var sw = new StreamWriter(stream, new System.Text.UTF8Encoding(false));
-				sw.WriteLine(receiptJson);
+				sw.Write(receiptJson);
 				sw.Flush();
 				stream.Flush();
 			});
