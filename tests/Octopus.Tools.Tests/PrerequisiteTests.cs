@@ -33,13 +33,13 @@ namespace Octopus.Tools.Tests
         [Fact]
         public void AMissingWindowsFeatureFailsWithTheDismCommandThatEnablesIt()
         {
-            SilentProcessRunner.ExecuteCommand("dism.exe", "/online /disable-feature /featurename:IIS-CertProvider");
+            SilentProcessRunner.ExecuteCommand("dism.exe", "/online /disable-feature /featurename:IIS-WindowsAuthentication");
             var check = Assert.Single(new WindowsAuthenticationPrerequisiteProfile().Prerequisites);
 
             var result = check.Check();
             Assert.False(result.Success);
-            Assert.Equal("The following Windows features are not enabled: IIS-CertProvider. Please enable them by running the following command from an elevated command prompt:", result.Message);
-            Assert.Equal("dism.exe /online /enable-feature /featurename:IIS-CertProvider", result.CommandLineSolution);
+            Assert.Equal("The following Windows features are not enabled: IIS-WindowsAuthentication. Please enable them by running the following command from an elevated command prompt:", result.Message);
+            Assert.Equal("dism.exe /online /enable-feature /featurename:IIS-WindowsAuthentication", result.CommandLineSolution);
 
             var solution = result.CommandLineSolution.Split(new[] { ' ' }, 2);
             SilentProcessRunner.ExecuteCommand(solution[0], solution[1]);

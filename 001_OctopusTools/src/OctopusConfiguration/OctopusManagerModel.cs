@@ -188,7 +188,7 @@ namespace Octopus.Tools.OctopusConfiguration
             // repeated reloads don't pile up entries.
             ListenPrefixes.Clear();
             ListenPrefixes.AddRange(websiteConfiguration.ListenPrefixes
-                .Split(new[] {',', ';'})
+                .Split(new[] {',', ';'}, StringSplitOptions.RemoveEmptyEntries)
                 .Select(u => new Uri(u)));
             HomeDirectory = homeConfiguration.HomeDirectory;
             ForceSsl = websiteConfiguration.ForceSsl ? "Yes" : "No";

@@ -1,8 +1,10 @@
 /*
  * Checks that ASP.NET is registered with IIS. It runs aspnet_regiis.exe from the current runtime's
- * directory with -lv and looks for the runtime version in its output. A missing tool fails the
- * check, and a missing version fails it with the command that registers ASP.NET.
+ * directory with -lv and looks for the runtime version in its output. A missing tool or one that
+ * cannot be run fails the check, and a missing version fails it with the command that registers
+ * ASP.NET.
  */
+using System;
 using System.IO;
 using System.Runtime.InteropServices;
 
@@ -40,12 +42,11 @@ namespace Octopus.Tools.PreReq
                         "\"" + pathToRegIis + "\" -i");
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                return PrerequisiteCheckResult.Failed("Could not run aspnet_regiis.exe: " + ex.Message);
             }
 
-            // Also reached when anything in the try block throws, because the empty catch discards
-            // the error.
             return PrerequisiteCheckResult.Successful();
         }
     }

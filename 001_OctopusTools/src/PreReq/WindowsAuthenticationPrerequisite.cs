@@ -1,13 +1,13 @@
 /*
- * Reuses the Windows-feature check with one required feature, IIS-CertProvider, under a Windows
- * Authentication status message.
+ * Reuses the Windows-feature check with one required feature, IIS-WindowsAuthentication, under a
+ * Windows Authentication status message.
  */
 namespace Octopus.Tools.PreReq
 {
     public class WindowsAuthenticationPrerequisite : WindowsFeaturesPrerequisite
     {
         public WindowsAuthenticationPrerequisite()
-            : base(new[] { "IIS-CertProvider" })
+            : base(new[] { "IIS-WindowsAuthentication" })
         {
         }
 
