@@ -17,8 +17,10 @@ namespace Octopus.Platform.Deployment.Server.Email
 
         public void Send(SmtpConfiguration configuration, MailMessage message)
         {
-            var client = CreateSmtpClient(configuration);
-            client.Send(message);
+            using (var client = CreateSmtpClient(configuration))
+            {
+                client.Send(message);
+            }
         }
 
         public SmtpClient CreateSmtpClient(SmtpConfiguration configuration)
