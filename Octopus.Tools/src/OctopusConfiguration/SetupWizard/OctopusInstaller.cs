@@ -8,6 +8,7 @@ using Octopus.Platform.Diagnostics;
 using Octopus.Platform.Util;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Startup;
+using Octopus.Shared.Util;
 using Octopus.Tools.Shared;
 using Octopus.Tools.Shared.Controls;
 
@@ -63,7 +64,7 @@ namespace Octopus.Tools.OctopusConfiguration.SetupWizard
             }
 
             log("Creating configuration file...");
-            var file = Path.Combine(model.HomeDirectory, "OctopusServer.config");
+            var file = Path.Combine(model.HomeDirectory, InstanceData.SettingsFile);
             if (!File.Exists(file)) File.WriteAllText(file, "<?xml version='1.0' encoding='UTF-8' ?><octopus-settings></octopus-settings>");
             var store = new XmlFileKeyValueStore(file);
 
@@ -91,7 +92,7 @@ namespace Octopus.Tools.OctopusConfiguration.SetupWizard
 
             log("Installing Windows service...");
             var serviceDirector = new ServiceDirector();
-            serviceDirector.ServiceDisplayName = "Octopus";
+            serviceDirector.ServiceDisplayName = ServiceWatcher.ServiceName;
             if (serviceDirector.GetService() == null)
             {
                 log("Creating the Octopus Windows service...");
@@ -146,7 +147,7 @@ namespace Octopus.Tools.OctopusConfiguration.SetupWizard
             }
 
             var serviceDirector = new ServiceDirector();
-            serviceDirector.ServiceDisplayName = "Octopus";
+            serviceDirector.ServiceDisplayName = ServiceWatcher.ServiceName;
             var serviceController = serviceDirector.GetService();
             if (serviceController != null)
             {

@@ -28,9 +28,9 @@ namespace Octopus.Tools.Shared.Controls
                 service.PropertyChanged += (sender, args) =>
                 {
                     if (args.PropertyName == "IsRunning")
-                        _OnPropertyChanged("IsNotRunning");
+                        OnPropertyChanged("IsNotRunning");
 
-                    _OnPropertyChanged(args.PropertyName);
+                    OnPropertyChanged(args.PropertyName);
                 };
             }
         }
@@ -88,7 +88,7 @@ namespace Octopus.Tools.Shared.Controls
         public event PropertyChangedEventHandler PropertyChanged;
 
         [NotifyPropertyChangedInvocator]
-        protected virtual void _OnPropertyChanged(string propertyName = null)
+        protected virtual void OnPropertyChanged(string propertyName = null)
         {
             // The handler is copied to a local first, so a subscriber leaving between the null
             // check and the call cannot cause a null reference.

@@ -26,7 +26,7 @@ namespace Octopus.Tools.OctopusConfiguration.SetupWizard.Views {
         public LicenseTab(OctopusSetupWizardModel model) {
             InitializeComponent();
             DataContext = this.model = model;
-            Loaded += (param0, param1) => trialFullName.Focus();
+            Loaded += (sender, e) => trialFullName.Focus();
         }
 
         void UpgradeKey(object sender, RoutedEventArgs e) {

@@ -1,7 +1,7 @@
 /*
- * Second part of the service account tab. It lets the user pick a Windows user with the directory
- * object picker and stores the result in the model. It also compares the two password boxes and
- * shows or clears the mismatch message.
+ * The service account tab's user picker and password check. It lets the user pick a Windows user
+ * with the directory object picker and stores the result in the model. It also compares the two
+ * password boxes and shows or clears the mismatch message.
  */
 using System;
 using System.Linq;

@@ -133,13 +133,13 @@ namespace Octopus.Tools.OctopusConfiguration.WebBindingsWizard.Views
         {
             var store = new X509Store(storeName, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
-            var webHosting = new X509Certificate2Collection();
+            var certificates = new X509Certificate2Collection();
             foreach (var cert in store.Certificates)
             {
-                if (cert.HasPrivateKey) webHosting.Add(cert);
+                if (cert.HasPrivateKey) certificates.Add(cert);
             }
             store.Close();
-            return webHosting;
+            return certificates;
         }
 
         void AddClicked(object sender, RoutedEventArgs e)
