@@ -21,9 +21,9 @@ namespace Octopus.Platform.Deployment.Server
         public DeploymentActionValidator Require(string property, string prompt)
         {
             if (property == null)
-                throw new System.ArgumentNullException("property");
+                throw new ArgumentNullException("property");
             if (prompt == null)
-                throw new System.ArgumentNullException("prompt");
+                throw new ArgumentNullException("prompt");
 
             validators.Add((actionProperties, stepProperties, errors) =>
             {

@@ -111,8 +111,7 @@ namespace Octopus.Platform.Deployment.Server.Manifest
 
         private static void CollectGuidedFailureVariables(VariableCollection result, Deployment deployment, DeploymentEnvironment environment)
         {
-            var guidedFailureEnabled = deployment.UseGuidedFailure;
-            result.Add(SpecialVariables.UseGuidedFailure, guidedFailureEnabled.ToString());
+            result.Add(SpecialVariables.UseGuidedFailure, deployment.UseGuidedFailure.ToString());
         }
 
         private static void CollectStepVariables(Release release, DeploymentProcess process, VariableCollection result)
@@ -216,13 +215,12 @@ namespace Octopus.Platform.Deployment.Server.Manifest
                 null
                 ));
 
-            var period = retentionPolicy;
-            if (period.ShouldKeepForever) return;
+            if (retentionPolicy.ShouldKeepForever) return;
 
-            if (period.Unit == RetentionUnit.Items)
-                result.Add(SpecialVariables.RetentionPolicyItemsToKeep, period.QuantityToKeep.ToString(CultureInfo.InvariantCulture));
-            if (period.Unit == RetentionUnit.Days)
-                result.Add(SpecialVariables.RetentionPolicyDaysToKeep, period.QuantityToKeep.ToString(CultureInfo.InvariantCulture));
+            if (retentionPolicy.Unit == RetentionUnit.Items)
+                result.Add(SpecialVariables.RetentionPolicyItemsToKeep, retentionPolicy.QuantityToKeep.ToString(CultureInfo.InvariantCulture));
+            if (retentionPolicy.Unit == RetentionUnit.Days)
+                result.Add(SpecialVariables.RetentionPolicyDaysToKeep, retentionPolicy.QuantityToKeep.ToString(CultureInfo.InvariantCulture));
         }
 
         private static void CollectUserVariables(Project project, DeploymentEnvironment environment, VariableCollection projectVariables, VariableCollection libraryVariables,

@@ -3,7 +3,6 @@ using Octopus.Platform.Documents.Model.Environments;
 using Octopus.Platform.Documents.Model.Projects;
 using Octopus.Platform.Documents.Model.Variables;
 using Octopus.Platform.Variables;
-using Action = Octopus.Platform.Documents.Model.Projects.DeploymentAction;
 
 namespace Octopus.Platform.Deployment.Server.Manifest
 {
@@ -13,9 +12,9 @@ namespace Octopus.Platform.Deployment.Server.Manifest
         DeploymentProcess Process { get; }
 
         VariableSet ManifestVariableSet { get; }
-        VariableDictionary GetVariableDefinitions(Action action = null, Machine machine = null);
+        VariableDictionary GetVariableDefinitions(DeploymentAction action = null, Machine machine = null);
 
-        void UpdateWithOutputVariables(Action action, VariableDictionary variables, Machine machine = null);
+        void UpdateWithOutputVariables(DeploymentAction action, VariableDictionary variables, Machine machine = null);
         void UpdateWithGlobalVariables(VariableCollection variables);
 
         void UpdateWithStatusVariable(string name, string value);
