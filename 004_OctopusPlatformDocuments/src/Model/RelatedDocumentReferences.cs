@@ -10,21 +10,21 @@ namespace Octopus.Platform.Documents.Model
 {
     internal static class RelatedDocumentReferences
     {
-        public static void Update(IReferenceRelatedDocuments rrd)
+        public static void Update(IReferenceRelatedDocuments document)
         {
-            if (rrd == null)
-                throw new ArgumentNullException("rrd");
+            if (document == null)
+                throw new ArgumentNullException("document");
 
             // With no list at all, both ids are cleared rather than left with old values.
-            if (rrd.RelatedDocumentIds == null)
+            if (document.RelatedDocumentIds == null)
             {
-                rrd.ProjectId = null;
-                rrd.EnvironmentId = null;
+                document.ProjectId = null;
+                document.EnvironmentId = null;
                 return;
             }
 
-            rrd.EnvironmentId = GetSingleGroupEntry(rrd.RelatedDocumentIds, "environments");
-            rrd.ProjectId = GetSingleGroupEntry(rrd.RelatedDocumentIds, "projects");
+            document.EnvironmentId = GetSingleGroupEntry(document.RelatedDocumentIds, "environments");
+            document.ProjectId = GetSingleGroupEntry(document.RelatedDocumentIds, "projects");
         }
 
         private static string GetSingleGroupEntry(IEnumerable<string> relatedDocumentIds, string group)

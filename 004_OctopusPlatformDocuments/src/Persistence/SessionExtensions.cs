@@ -23,10 +23,10 @@ namespace Octopus.Platform.Documents.Persistence
 
             var list = (Dictionary<object, InMemoryDocumentSessionOperations.DocumentMetadata>) entities.GetValue(session);
 
-            InMemoryDocumentSessionOperations.DocumentMetadata thing;
-            list.TryGetValue(instance, out thing);
+            InMemoryDocumentSessionOperations.DocumentMetadata metadata;
+            list.TryGetValue(instance, out metadata);
 
-            return thing == null ? null : thing.OriginalValue;
+            return metadata == null ? null : metadata.OriginalValue;
         }
 
         public static RavenJObject GetCurrentJson(this ISyncAdvancedSessionOperation session, object instance) => RavenJObject.FromObject(instance, session.DocumentStore.Conventions.CreateSerializer());

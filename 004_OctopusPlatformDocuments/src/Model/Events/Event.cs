@@ -104,9 +104,9 @@ namespace Octopus.Platform.Documents.Model.Events
             return this;
         }
 
-        public EventBuilder By(string responsibleUsername, string responsisbleUserId)
+        public EventBuilder By(string responsibleUsername, string responsibleUserId)
         {
-            userId = responsisbleUserId;
+            userId = responsibleUserId;
             username = responsibleUsername;
             return this;
         }

@@ -99,9 +99,7 @@ namespace Octopus.Platform.Documents.Model.Lifecycles
                 // several empty phases each receive the same set.
                 foreach (var phase in phases.Where(phase => phase.GetAllDeploymentTargets().Count == 0))
                 {
-                    var items = phase.OptionalDeploymentTargets;
-                    var source = allEnvironments.OrderBy(e => e.SortOrder).Select(e => e.Id);
-                    items.AddRange(source.Where(e => !seenBefore.Contains(e)));
+                    phase.OptionalDeploymentTargets.AddRange(allEnvironments.OrderBy(e => e.SortOrder).Select(e => e.Id).Where(e => !seenBefore.Contains(e)));
                 }
             }
 

@@ -37,7 +37,7 @@ namespace Octopus.Platform.Documents.Model.Projects
         /// <summary>
         /// Example: index 3 gives the message "Index does not exist 3".
         /// </summary>
-        public InvalidDefectIndexException(int idx)
-            : base(string.Format("Index does not exist {0}", idx)) { }
+        public InvalidDefectIndexException(int index)
+            : base(string.Format("Index does not exist {0}", index)) { }
     }
 }

@@ -174,8 +174,7 @@ namespace Octopus.Platform.Documents.Model.Projects
                 {
                     for (var j = 0; j < step.Actions.Count; j++)
                     {
-                        var act = step.Actions[j];
-                        if (act.Id == action.Id)
+                        if (step.Actions[j].Id == action.Id)
                         {
                             return $"{i + 1:n0}.{j + 1:n0}";
                         }
@@ -315,9 +314,9 @@ namespace Octopus.Platform.Documents.Model.Projects
 
             copy.RequiresPackagesToBeAcquired = RequiresPackagesToBeAcquired;
 
-            foreach (var act in Actions)
+            foreach (var action in Actions)
             {
-                copy.Actions.Add(act.Duplicate());
+                copy.Actions.Add(action.Duplicate());
             }
 
             return copy;

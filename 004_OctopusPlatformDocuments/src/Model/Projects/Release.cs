@@ -56,21 +56,12 @@ namespace Octopus.Platform.Documents.Model.Projects
         public IList<Defect> ReleaseDefects { get; set; }
 
         /// <summary>
-        /// Gives false for an empty list and true only when the newest defect is Outstanding.
-        /// </summary>
-        bool HasUnresoledDefect()
-        {
-            var lastDefect = ReleaseDefects.LastOrDefault();
-            return lastDefect != null && lastDefect.Status == DefectStatus.Outstanding;
-        }
-
-        /// <summary>
         /// Throws while the last defect is still Outstanding, so at most one defect is open at a
         /// time and it is always the last entry; otherwise appends a new defect.
         /// </summary>
         public void ReportDefect(string description, DefectStatus status)
         {
-            if (HasUnresoledDefect()) throw new AlreadyHasUnresolvedDefectException();
+            if (HasUnresolvedDefect()) throw new AlreadyHasUnresolvedDefectException();
             ReleaseDefects.Add(new Defect(description, status));
         }
         
@@ -134,8 +125,7 @@ namespace Octopus.Platform.Documents.Model.Projects
         /// </summary>
         public string GetSelectedPackageVersion(DeploymentAction action)
         {
-            var step = action.Name;
-            var package = SelectedPackages.FirstOrDefault(v => v.StepName == step);
+            var package = SelectedPackages.FirstOrDefault(v => v.StepName == action.Name);
             if (package == null)
                 return null;
 

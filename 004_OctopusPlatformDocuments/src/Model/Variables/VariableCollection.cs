@@ -57,22 +57,22 @@ namespace Octopus.Platform.Documents.Model.Variables
 
         static Variable ToVariablesVariable(IMasterKeyEncryption encryption, VariableDeclaration variableDeclaration)
         {
-            var v = new Variable { Name = variableDeclaration.Name};
+            var variable = new Variable { Name = variableDeclaration.Name};
 
             if (variableDeclaration.IsEncrypted)
             {
-                v.IsSensitive = true;
+                variable.IsSensitive = true;
                 if (variableDeclaration.EncryptedValue == null)
-                    v.Value = string.Empty;
+                    variable.Value = string.Empty;
                 else
-                    v.Value = encryption.ToPlaintextString(variableDeclaration.EncryptedValue);
+                    variable.Value = encryption.ToPlaintextString(variableDeclaration.EncryptedValue);
             }
             else
             {
-                v.Value = variableDeclaration.CleartextValue ?? string.Empty;
+                variable.Value = variableDeclaration.CleartextValue ?? string.Empty;
             }
 
-            return v;
+            return variable;
         }
 
         public VariableCollection Slice(ScopeSpecification appliedScenario)

@@ -16,8 +16,8 @@ namespace Octopus.Platform.Documents.Persistence.Deletion
 
     public static class DeletionRules
     {
-        static System.Collections.Generic.List<DeletionRule> AllRules = new System.Collections.Generic.List<DeletionRule>();
-        static System.Collections.Generic.Dictionary<RelationshipIdentifier, DeletionRule> RulesById = new System.Collections.Generic.Dictionary<RelationshipIdentifier, DeletionRule>();
+        static List<DeletionRule> AllRules = new List<DeletionRule>();
+        static Dictionary<RelationshipIdentifier, DeletionRule> RulesById = new Dictionary<RelationshipIdentifier, DeletionRule>();
 
         static DeletionRules()
         {
