@@ -251,10 +251,10 @@ namespace Octopus.Platform.Web
             {
                 // The message reads target property = source property with the attempted value,
                 // and the caught exception is kept as the inner exception.
-                var from = target.GetType().Name + "." + name;
-                var to = source.GetType().Name + "." + name;
+                var targetProperty = target.GetType().Name + "." + name;
+                var sourceProperty = source.GetType().Name + "." + name;
                 throw new Exception(
-                    string.Format("An error occurred on the mapping {0} = {1} [attempted value was {2}]: {3}", from, to,
+                    string.Format("An error occurred on the mapping {0} = {1} [attempted value was {2}]: {3}", targetProperty, sourceProperty,
                         value, setError.Message),
                     setError);
             }
@@ -277,7 +277,7 @@ namespace Octopus.Platform.Web
         private static IPropertyAccessor CreateAccessor(PropertyInfo property)
         {
             var types = new[] { property.DeclaringType, property.PropertyType };
-            var iface = typeof(PropertyAccessor<,>).MakeGenericType(types);
+            var accessorType = typeof(PropertyAccessor<,>).MakeGenericType(types);
             var getType = typeof(Func<,>).MakeGenericType(types);
             var setType = typeof(Action<,>).MakeGenericType(types);
 
@@ -285,7 +285,7 @@ namespace Octopus.Platform.Web
             var setter = property.GetSetMethod();
             var funcGetter = getter == null ? null : Delegate.CreateDelegate(getType, getter);
             var funcSetter = setter == null ? null : Delegate.CreateDelegate(setType, setter);
-            var accessor = Activator.CreateInstance(iface, funcGetter, funcSetter);
+            var accessor = Activator.CreateInstance(accessorType, funcGetter, funcSetter);
             return (IPropertyAccessor)accessor;
         }
 

@@ -23,14 +23,13 @@ namespace Octopus.Platform.Web.Api
             if (string.IsNullOrWhiteSpace(browserProvidedTag))
                 return false;
 
-            var a1 = actualServerTag.Trim('\"');
-            var b1 = browserProvidedTag.Trim('\"');
-            if (a1 == b1)
+            var serverTag = actualServerTag.Trim('\"');
+            var browserTag = browserProvidedTag.Trim('\"');
+            if (serverTag == browserTag)
                 return true;
 
-            var a2 = browserProvidedTag.Trim('\"');
-            var b2 = GetDynamicContentETag(actualServerTag).Trim('\"');
-            return a2 == b2;
+            var dynamicServerTag = GetDynamicContentETag(actualServerTag).Trim('\"');
+            return browserTag == dynamicServerTag;
         }
 
         public static bool MatchesStaticContent(string browserProvidedTag)

@@ -328,7 +328,7 @@ namespace Octopus.Platform.Web.Api
         }
 
         /// <summary>
-        /// Gets the descriptor whuch caused this responder to be selected. Properties such as the ResourceType and Rules
+        /// Gets the descriptor which caused this responder to be selected. Properties such as the ResourceType and Rules
         /// are available.
         /// </summary>
         protected TDescriptor Options { get; private set; }

@@ -64,8 +64,8 @@ namespace Octopus.Platform.Web.Security
                 restriction = null;
                 return false;
             }
-            var rule1 = ids.Select(v => Expression.Equal(Expression.Property(model, pi), Expression.Constant(v)));
-            restriction = rule1.Aggregate(Expression.OrElse);
+            var clauses = ids.Select(v => Expression.Equal(Expression.Property(model, pi), Expression.Constant(v)));
+            restriction = clauses.Aggregate(Expression.OrElse);
             return true;
         }
     }

@@ -53,25 +53,25 @@ namespace Octopus.Platform.Web.Security
             var machineEnvironments = new Lazy<Dictionary<string, ReferenceCollection>>(() => machines.ToDictionary(m => m.Id, m => m.EnvironmentIds));
             return v =>
             {
-                ScopeValue vars;
-                v.Scope.TryGetValue(ScopeField.Project, out vars);
-                var projects = vars != null ? new ReferenceCollection(vars) : new ReferenceCollection();
+                ScopeValue values;
+                v.Scope.TryGetValue(ScopeField.Project, out values);
+                var projects = values != null ? new ReferenceCollection(values) : new ReferenceCollection();
 
-                v.Scope.TryGetValue(ScopeField.Environment, out vars);
+                v.Scope.TryGetValue(ScopeField.Environment, out values);
                 // The flag is read before machine environments are added below, so a variable
                 // scoped only to machines still counts as environment-unscoped.
-                var isEnvUnscoped = vars == null || vars.Count == 0;
-                var environments = vars != null ? new ReferenceCollection(vars) : projectGroupEnvironments != null ? new ReferenceCollection(projectGroupEnvironments) : new ReferenceCollection();
+                var isEnvUnscoped = values == null || values.Count == 0;
+                var environments = values != null ? new ReferenceCollection(values) : projectGroupEnvironments != null ? new ReferenceCollection(projectGroupEnvironments) : new ReferenceCollection();
 
-                ReferenceCollection targetEnvs;
+                ReferenceCollection machineEnvironmentIds;
                 // Each listed machine adds its environments; machine ids missing from the supplied
                 // machines list are skipped silently.
-                if (v.Scope.TryGetValue(ScopeField.Machine, out vars))
+                if (v.Scope.TryGetValue(ScopeField.Machine, out values))
                 {
-                    foreach (string machine in vars)
+                    foreach (string machine in values)
                     {
-                        if (machineEnvironments.Value.TryGetValue(machine, out targetEnvs))
-                            environments.AddRange(targetEnvs);
+                        if (machineEnvironments.Value.TryGetValue(machine, out machineEnvironmentIds))
+                            environments.AddRange(machineEnvironmentIds);
                     }
                 }
 
@@ -97,7 +97,7 @@ namespace Octopus.Platform.Web.Security
                         isAuthorized = principal.IsAuthorizedFor(permission, prj, env)
                                        // Checking the "Unscoped" version of the permission implicitly includes the "Scoped" version of the permission
                                        || (isUnscoped && permission == Permission.VariableViewUnscoped && principal.IsAuthorizedFor(Permission.VariableView, prj, "environments-*"))
-                                       || (isUnscoped && permission == Permission.VariableEditUnscoped && principal.IsAuthorizedFor(Permission.VariableEdit, prj, "environments-*")); ;
+                                       || (isUnscoped && permission == Permission.VariableEditUnscoped && principal.IsAuthorizedFor(Permission.VariableEdit, prj, "environments-*"));
                         permissions.Add(perm, isAuthorized);
                     }
 
