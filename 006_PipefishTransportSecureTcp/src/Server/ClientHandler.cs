@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Pipefish.Diagnostics;
 using Pipefish.Util;
-using Bd = System.Diagnostics;
 
 namespace Pipefish.Transport.SecureTcp.Server
 {

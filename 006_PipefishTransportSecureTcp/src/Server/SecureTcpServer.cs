@@ -8,7 +8,6 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.InteropServices;
 using Pipefish.Diagnostics;
-using Bd = System.Diagnostics;
 
 namespace Pipefish.Transport.SecureTcp.Server
 {
@@ -248,7 +247,7 @@ namespace Pipefish.Transport.SecureTcp.Server
 				if (!responseSent)
 				{
 					// Send one
-					response.Send(str => { });
+					response.Send(stream => { });
 				}
 			}
 			catch (ProtocolViolationException e)

@@ -31,20 +31,20 @@ namespace Pipefish.Transport.SecureTcp.Util
 
 		#region Private Methods
 
-		private static string Quantity(double q, string measure)
+		private static string Quantity(double quantity, string measure)
 		{
-			var q2 = (int)Math.Round(q);
+			var rounded = (int)Math.Round(quantity);
 
-			if (q2 == 0)
+			if (rounded == 0)
 				return "zero " + measure + "s";
 
-			if (q2 == 1)
+			if (rounded == 1)
 				return "about " + (measure == "hour" ? "an" : "a") + " " + measure;
 
-			if (q2 == 2)
+			if (rounded == 2)
 				return "about two " + measure + "s";
 
-			return q2 + " " + measure + "s";
+			return rounded + " " + measure + "s";
 		}
 
 		#endregion

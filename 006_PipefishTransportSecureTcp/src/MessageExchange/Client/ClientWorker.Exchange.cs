@@ -14,7 +14,7 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Client
         {
             var outgoing = allOutgoing.Take(BatchSize).ToArray();
             var mxRequest = new MessageExchangeRequest { SubscriberSpace = localSpace, PublishedMessages = outgoing };
-            var response = new SecureTcpClient(clientCertificate).Send(new SecureTcpRequest(Method.Post, remoteMx, remoteServerThumbprint, (object)mxRequest));
+            var response = new SecureTcpClient(clientCertificate).Send(new SecureTcpRequest(Method.Post, remoteMx, remoteServerThumbprint, mxRequest));
             if (response.StatusCode != StatusCode.OK)
             {
                 throw new PipefishException("The message exchange at " + remoteMx + " answered " + response.StatusCode + ": " + response.ReadContentAsText());

@@ -98,7 +98,7 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Client
 
             var nextPollDue = lastExchangeUtc + pollingSequenceHead;
             var timeUntilPoll = nextPollDue - DateTime.UtcNow;
-            if (pollingSequenceHead == TimeoutEx.InfiniteTimeSpan)
+            if (pollingSequenceHead == Timeout.InfiniteTimeSpan)
             {
                 statusText += " The connection is idle and won't poll until an outgoing message is sent.";
             }
@@ -237,7 +237,7 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Client
             lock (syncPollSeq)
             {
                 var head = pollSeq.Peek();
-                if (head == TimeoutEx.InfiniteTimeSpan)
+                if (head == Timeout.InfiniteTimeSpan)
                 {
                     return false;
                 }
@@ -288,12 +288,10 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Client
 
         public IList<TimeSpan> GetPollingSequence()
         {
-            IList<TimeSpan> ps;
             lock (syncPollSeq)
             {
-                ps = new List<TimeSpan>(pollSeq);
+                return new List<TimeSpan>(pollSeq);
             }
-            return ps;
         }
 
         public void Dispose()
@@ -331,9 +329,9 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Client
                 var revoked = allOutgoing.SingleOrDefault(m => m.Id == messageId);
                 if (revoked != null)
                 {
-                    var updatedIncoming = new Queue<Message>(allOutgoing.Where(m => m != revoked));
+                    var remaining = new Queue<Message>(allOutgoing.Where(m => m != revoked));
                     allOutgoing.Clear();
-                    allOutgoing.AddRange(updatedIncoming);
+                    allOutgoing.AddRange(remaining);
                     Log.Debug("Secure TCP client worker dropping revoked message " + messageId);
                     revokedMessage = revoked;
                     return true;

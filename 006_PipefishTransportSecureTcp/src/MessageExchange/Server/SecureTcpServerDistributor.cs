@@ -25,7 +25,7 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Server
 				throw new ArgumentNullException("store");
 
 			this.store = store;
-			this.expiryCheckTimer = new Timer(CheckExpiry, null, ExpiryCheckInterval, TimeoutEx.InfiniteTimeSpan);
+			this.expiryCheckTimer = new Timer(CheckExpiry, null, ExpiryCheckInterval, Timeout.InfiniteTimeSpan);
 		}
 
 		private void CheckExpiry(object state)
@@ -47,7 +47,7 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Server
 				{
 					try
 					{
-						this.expiryCheckTimer.Change(ExpiryCheckInterval, TimeoutEx.InfiniteTimeSpan);
+						this.expiryCheckTimer.Change(ExpiryCheckInterval, Timeout.InfiniteTimeSpan);
 					}
 					catch (ObjectDisposedException)
 					{
@@ -66,10 +66,10 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Server
 				if (this.clientQueues.ContainsKey(remoteSpace))
 					throw new InvalidOperationException("Endpoint already added");
 
-				SecureClientQueue info = new SecureClientQueue(thumbprint, new ClientBuffer(remoteSpace, this.store));
-				info.StatusMessage = "No activity has occurred on the connection yet.";
-				this.clientQueues.Add(remoteSpace, info);
-				this.store.Subscribe(info.Buffer);
+				SecureClientQueue queue = new SecureClientQueue(thumbprint, new ClientBuffer(remoteSpace, this.store));
+				queue.StatusMessage = "No activity has occurred on the connection yet.";
+				this.clientQueues.Add(remoteSpace, queue);
+				this.store.Subscribe(queue.Buffer);
 			}
 		}
 

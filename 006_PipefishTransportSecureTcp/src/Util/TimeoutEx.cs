@@ -1,9 +1,0 @@
-using System;
-
-namespace Pipefish.Transport.SecureTcp.Util
-{
-	internal static class TimeoutEx
-	{
-		public static readonly TimeSpan InfiniteTimeSpan = TimeSpan.FromMilliseconds(-1);
-	}
-}
