@@ -66,18 +66,18 @@ namespace Pipefish.Transport.SecureTcp
 			if (protocol == null)
 				throw new ArgumentNullException("protocol");
 
-			StringBuilder firstLine = new StringBuilder(50);
+			StringBuilder prelude = new StringBuilder(50);
 
-			firstLine.AppendFormat("{0} {1} {2}{3}", method.ToString().ToUpper(), uri.PathAndQuery, protocol, NewLine);
+			prelude.AppendFormat("{0} {1} {2}{3}", method.ToString().ToUpper(), uri.PathAndQuery, protocol, NewLine);
 
 			foreach (KeyValuePair<string, string> header in headers)
 			{
-				firstLine.AppendFormat("{0}: {1}{2}", header.Key, header.Value, NewLine);
+				prelude.AppendFormat("{0}: {1}{2}", header.Key, header.Value, NewLine);
 			}
 
-			firstLine.Append(NewLine);
+			prelude.Append(NewLine);
 
-			byte[] buffer = Encoding.UTF8.GetBytes(firstLine.ToString());
+			byte[] buffer = Encoding.UTF8.GetBytes(prelude.ToString());
 
 			requestStream.Write(buffer, 0, buffer.Length);
 		}
